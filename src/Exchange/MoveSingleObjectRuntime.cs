@@ -1,0 +1,59 @@
+using System;
+
+using AutoMate.Plugins.Runtime;
+using AutoMate.Plugins.Email.Activities.Exchange;
+using AutoMate.Plugins.Email.Binders.Exchange;
+using AutoMate.Plugins.Email.Core;
+using AutoMate.Plugins.Email.Constructs;
+
+using AutoMate.Resources.Plugins.Email;
+
+namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
+{
+    /// <summary>
+    /// Moves one item, identified by its object ID, into a folder on the server.
+    /// </summary>
+    [ActivityRuntime(Executes = typeof(MoveSingleObjectActivity))]
+    public class MoveSingleObjectRuntime : ExchangeRuntime
+    {
+        protected override void ExecuteStep(ExecuteArgs args)
+        {
+            MoveSingleObjectBinder binder = (MoveSingleObjectBinder)args.Binder;
+
+            // The log uses the binder's R-prefixed values while the move below uses ObjectID and
+            // Folder.
+            Log(R.ActivityRunningExchangeMoveSingleObject, new Object[] { binder.RObjectID, binder.RFolder });
+
+            ExchangeConstruct exchangeConstruct = GetExchangeConstruct(binder);
+
+            IExchange getExchange = exchangeConstruct.ExchangeServer;
+
+            // update
+            this.Progress = 30;
+
+            // execute it
+            ThreadExecution.Function function =
+                delegate
+                {
+                    // Connects within the executed delegate, as in the create step, only when not
+                    // already connected.
+                    if (!exchangeConstruct.IsConnected)
+                        getExchange.Connect();
+
+                    getExchange.MoveSingleObject(binder.ObjectID, binder.Folder);
+                };
+
+            try
+            {
+                ThreadExecution.Execute(function, this);
+            }
+            catch (AmAbortException) { throw; }
+            catch (Exception e)
+            {
+                GetExchangeException(e, new Object[] { binder.ObjectID });
+            }
+            // complete
+            this.Progress = 90;
+        }
+    }
+}
