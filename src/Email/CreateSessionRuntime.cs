@@ -28,10 +28,10 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
             {
                 Execute(delegate
                             {
-                                // SMTP, IMAP and POP each have their own server object; any other
+                                // SMTP, IMAP and POP3 each have their own server object; any other
                                 // protocol is treated as Exchange.
-                                if (binder.ProtocolType == EmailProtocol.Smtp) emailServerConstruct.SmtpServer.Connect();
-                                else if (binder.ProtocolType == EmailProtocol.Imap || binder.ProtocolType == EmailProtocol.Pop) emailServerConstruct.ImapPop3Server.Connect();
+                                if (binder.ProtocolType == EmailProtocol.SMTP) emailServerConstruct.SmtpServer.Connect();
+                                else if (binder.ProtocolType == EmailProtocol.IMAP || binder.ProtocolType == EmailProtocol.POP3) emailServerConstruct.ImapPop3Server.Connect();
                                 else emailServerConstruct.ExchangeServer.Connect();
 
                                 // Set only after Connect returns without throwing.

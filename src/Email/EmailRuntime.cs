@@ -100,7 +100,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
 
                 if (binder.ProtocolType == EmailProtocol.SMTP)
                     constructs.SmtpServer = new SmtpClient(server);
-                if (binder.ProtocolType == EmailProtocol.POP3)
+                else if (binder.ProtocolType == EmailProtocol.POP3)
                     constructs.ImapPop3Server = new Pop3Client(server);
                 else
                     constructs.ImapPop3Server = new ImapClient(server);

@@ -52,10 +52,10 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
             string messageID = String.Empty;
             int messageNumber = -1;
 
-            // ByUID keeps messageNumber at -1 and passes the ID string; any other mode parses the
-            // ID as an integer, so a non-numeric ID throws FormatException here, outside the try
+            // MessageID mode keeps messageNumber at -1 and passes the ID string; any other mode
+            // parses the ID as an integer, so a non-numeric ID throws FormatException here, outside the try
             // block.
-            if (binder.MessageMode == Actions.MessageMode.ByUID)
+            if (binder.MessageMode == Actions.MessageMode.MessageID)
                 messageID = binder.MessageID;
             else
                 messageNumber = Convert.ToInt32(binder.MessageID);

@@ -42,13 +42,13 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                 // Renaming and operator defaults apply only for the web-service protocol with a
                 // mailbox address; otherwise fields pass through under the evaluated names as
                 // given.
-                if ((binder.ProtocolType == ExchangeProtocol.EWS) && binder.HasMailBoxURL)
+                if ((binder.ProtocolType == ExchangeProtocol.WebServices) && binder.HasMailBoxURL)
                 {
                     if (String.IsNullOrWhiteSpace(property.Operator))
                     {
-                        // An empty or whitespace operator becomes Equal; any operator set in the
+                        // An empty or whitespace operator becomes Equals; any operator set in the
                         // field is kept unless a rename below replaces it.
-                        property.Operator = Operator.Equal.ToString();
+                        property.Operator = Operator.Equals.ToString();
                     }
 
                     if (binder.ExchangeObjectType == SlimExchangeObjectType.Appointment)
@@ -57,15 +57,15 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                         // StartTime.
                         if (property.Name.Equals("StartDate", StringUtilities.OrdinalIgnoreCase))
                         {
-                            // The start field gets GreaterThanOrEqual and the end field
-                            // LessThanOrEqual, overriding any operator the field already carried.
+                            // The start field gets GreaterThanOrEquals and the end field
+                            // LessThanOrEquals, overriding any operator the field already carried.
                             property.Name = "StartTime";
-                            property.Operator = Operator.GreaterThanOrEqual.ToString();
+                            property.Operator = Operator.GreaterThanOrEquals.ToString();
                         }
                         else if (property.Name.Equals("EndDate", StringUtilities.OrdinalIgnoreCase))
                         {
                             property.Name = "EndTime";
-                            property.Operator = Operator.LessThanOrEqual.ToString();
+                            property.Operator = Operator.LessThanOrEquals.ToString();
                         }
                     }
                     else if (binder.ExchangeObjectType == SlimExchangeObjectType.Task)
@@ -75,17 +75,17 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                         if (property.Name.Equals("CommonStart", StringUtilities.OrdinalIgnoreCase))
                         {
                             property.Name = "StartDate";
-                            property.Operator = Operator.GreaterThanOrEqual.ToString();
+                            property.Operator = Operator.GreaterThanOrEquals.ToString();
                         }
                         else if (property.Name.Equals("CommonEnd", StringUtilities.OrdinalIgnoreCase))
                         {
                             property.Name = "DueDate";
-                            property.Operator = Operator.LessThanOrEqual.ToString();
+                            property.Operator = Operator.LessThanOrEquals.ToString();
                         }
                     }
                     else if (binder.ExchangeObjectType == SlimExchangeObjectType.Contact)
                     {
-                        // Contact renames change only the name; the operator stays Equal or as
+                        // Contact renames change only the name; the operator stays Equals or as
                         // set.
                         if (property.Name.Equals("GivenName", StringUtilities.OrdinalIgnoreCase))
                         {

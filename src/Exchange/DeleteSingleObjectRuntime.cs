@@ -19,8 +19,8 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
         {
             DeleteSingleObjectBinder binder = (DeleteSingleObjectBinder)args.Binder;
 
-            // The log shows RObjectID while the delete uses ObjectID.
-            Log(R.ActivityRunningExchangeDeleteSingleObject, binder.RObjectID);
+            // The log shows the ObjectID that the delete uses.
+            Log(R.ActivityRunningExchangeDeleteSingleObject, binder.ObjectID);
 
             ExchangeConstruct exchangeConstruct = this.GetExchangeConstruct(binder);
 

@@ -22,8 +22,8 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
         {
             ModifyObjectBinder binder = (ModifyObjectBinder)args.Binder;
 
-            // Logs RObjectID, but the update uses ObjectID.
-            Log(R.ActivityRunningExchangeModifyObject, binder.RObjectID, binder.ExchangeObjectType);
+            // Logs the ObjectID that the update uses.
+            Log(R.ActivityRunningExchangeModifyObject, binder.ObjectID, binder.ExchangeObjectType);
 
             var exchangeConstruct = this.GetExchangeConstruct(binder);
 

@@ -20,9 +20,8 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
         {
             MoveSingleObjectBinder binder = (MoveSingleObjectBinder)args.Binder;
 
-            // The log uses the binder's R-prefixed values while the move below uses ObjectID and
-            // Folder.
-            Log(R.ActivityRunningExchangeMoveSingleObject, new Object[] { binder.RObjectID, binder.RFolder });
+            // The log names the same ObjectID and Folder that the move below uses.
+            Log(R.ActivityRunningExchangeMoveSingleObject, new Object[] { binder.ObjectID, binder.Folder });
 
             ExchangeConstruct exchangeConstruct = GetExchangeConstruct(binder);
 

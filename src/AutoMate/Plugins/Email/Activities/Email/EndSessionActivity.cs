@@ -1,0 +1,9 @@
+namespace AutoMate.Plugins.Email.Activities.Email
+{
+    /// <summary>
+    /// Ends an email session.
+    /// </summary>
+    public class EndSessionActivity : Activity
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace AutoMate.Plugins.Email.Activities.Exchange
+{
+    /// <summary>
+    /// Ends an Exchange session.
+    /// </summary>
+    public class EndSessionActivity : Activity
+    {
+    }
+}

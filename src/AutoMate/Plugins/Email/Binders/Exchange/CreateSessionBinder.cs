@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using AutoMate.Plugins.Email.Actions;
+using AutoMate.Plugins.Email.Data;
+
+namespace AutoMate.Plugins.Email.Binders.Exchange
+{
+    /// <summary>
+    /// Settings of the Exchange Create Session step.
+    /// </summary>
+    public class CreateSessionBinder : ExchangeConnectionBinder
+    {
+    }
+}

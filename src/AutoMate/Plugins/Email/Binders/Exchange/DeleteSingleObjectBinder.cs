@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using AutoMate.Plugins.Email.Actions;
+using AutoMate.Plugins.Email.Data;
+
+namespace AutoMate.Plugins.Email.Binders.Exchange
+{
+    /// <summary>
+    /// Settings of the Delete Single Object step.
+    /// </summary>
+    public class DeleteSingleObjectBinder : ExchangeServerBinder
+    {
+        public String ObjectID { get; set; }
+    }
+}

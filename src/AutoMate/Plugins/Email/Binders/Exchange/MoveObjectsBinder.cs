@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using AutoMate.Plugins.Email.Actions;
+using AutoMate.Plugins.Email.Data;
+
+namespace AutoMate.Plugins.Email.Binders.Exchange
+{
+    /// <summary>
+    /// Settings of the Move Objects step.
+    /// </summary>
+    public class MoveObjectsBinder : ObjectsBinder
+    {
+        public String Folder { get; set; }
+
+        public String ResultDataset { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using AutoMate.Plugins.Email.Actions;
+using AutoMate.Plugins.Email.Core;
+using AutoMate.Plugins.Email.Smtp;
+
+namespace AutoMate.Plugins.Email.Constructs
+{
+    /// <summary>
+    /// Asks for the appointments overlapping StartDate..EndDate.
+    /// </summary>
+    public class ReOcurrenceConstruct
+    {
+        public bool ReOcurrence { get; set; }
+
+        public String StartDate { get; set; }
+
+        public String EndDate { get; set; }
+    }
+}
