@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AutoMate.Plugins.Email.Actions;
+using AutoMate.Plugins.Email.Activities.Exchange;
+using AutoMate.Plugins.Email.Binders.Exchange;
+using AutoMate.Plugins.Email.Data;
+using AutoMate.Plugins.Types;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The rules the Exchange jobs rest on: the property renames and operators, matching by
+    /// properties and query, recurrence ranges, the no-objects path and the error mapping.
+    /// </summary>
+    public class ExchangeRuleTests
+    {
+        private readonly Steps steps = new Steps();
+        private readonly String tag = Steps.Tag();
+
+        private T Own<T>(T binder, ExchangeProtocol protocol) where T : ExchangeServerBinder
+        {
+            binder.ConnectionType = ConnectionType.Host;
+            return ExchangeJobTests.Mailbox(binder, protocol);
+        }
+
+        private DataSet Get(ExchangeProtocol protocol, ExchangeObjectType type, String properties, String query = null, GetObjectsBinder binder = null)
+        {
+            binder = binder ?? new GetObjectsBinder();
+            binder.ExchangeObjectType = type;
+            binder.ObjectProperties = properties == null ? new List<Property>() : ExchangeJobTests.Properties(properties);
+            binder.Query = query ?? this.tag;
+            binder.ResultDataset = "found";
+            this.steps.Run<GetObjectsActivity>(this.Own(binder, protocol));
+            return this.steps.Dataset("found");
+        }
+
+        private void Create(ExchangeProtocol protocol, SlimExchangeObjectType type, String properties, bool hasMailBoxUrl = true)
+        {
+            var binder = this.Own(new CreateObjectBinder { ExchangeObjectType = type, ObjectProperties = ExchangeJobTests.Properties(properties), ResultVariable = "id" }, protocol);
+            binder.HasMailBoxURL = hasMailBoxUrl;
+            this.steps.Run<CreateObjectActivity>(binder);
+        }
+
+        [Fact]
+        public void WebServices_RenamesOnlyWithMailBoxUrl_AndSetsOperators()
+        {
+            var binder = new CreateObjectBinder { ExchangeObjectType = SlimExchangeObjectType.Task, ObjectProperties = ExchangeJobTests.Properties("Subject=" + this.tag + ";CommonStart=2027-01-10;CommonEnd=2027-01-12") };
+            this.steps.Run<CreateObjectActivity>(this.Own(binder, ExchangeProtocol.WebServices));
+            Assert.Equal(new[] { "Subject", "StartDate", "DueDate" }, binder.ObjectProperties.Select(p => p.Name));
+            Assert.Equal(new[] { "Equals", "GreaterThanOrEquals", "LessThanOrEquals" }, binder.ObjectProperties.Select(p => p.Operator));
+
+            this.Create(ExchangeProtocol.WebServices, SlimExchangeObjectType.Contact, "GivenName=Ann;Surname=" + this.tag + ";Email1=ann@acme.test", false);
+            String id = this.steps.Task.Variables["id"];
+            DataSet contact = this.Get(ExchangeProtocol.WebServices, ExchangeObjectType.Contact, "ID=" + id, String.Empty);
+            Assert.Equal(String.Empty, contact[0, "First"]);
+            Assert.Equal(String.Empty, contact[0, "Email"]);
+            this.steps.Run<DeleteSingleObjectActivity>(this.Own(new DeleteSingleObjectBinder { ObjectID = id }, ExchangeProtocol.WebServices));
+
+            Assert.Equal(1, this.Get(ExchangeProtocol.WebServices, ExchangeObjectType.Task, "CommonStart=2027-01-10;CommonEnd=2027-01-12").Rows.Count);
+            Assert.Equal(0, this.Get(ExchangeProtocol.WebServices, ExchangeObjectType.Task, "CommonEnd=2027-01-11").Rows.Count);
+            this.steps.Run<DeleteObjectsActivity>(this.Own(new DeleteObjectsBinder { ExchangeObjectType = ExchangeObjectType.Task, Query = this.tag }, ExchangeProtocol.WebServices));
+        }
+
+        [Theory]
+        [InlineData(ExchangeProtocol.WebServices)]
+        [InlineData(ExchangeProtocol.WebDav)]
+        public void Matching_ByPropertiesQueryAndRecurrenceRange(ExchangeProtocol protocol)
+        {
+            this.Create(protocol, SlimExchangeObjectType.Appointment, "Subject=" + this.tag + " Review;Location=Room 1;StartDate=2027-01-10T10:00:00;EndDate=2027-01-12T11:00:00");
+            this.Create(protocol, SlimExchangeObjectType.Appointment, "Subject=" + this.tag + " Budget;Location=Room 2;StartDate=2027-02-01T09:00:00;EndDate=2027-02-01T10:00:00");
+
+            Assert.Equal(2, this.Get(protocol, ExchangeObjectType.Appointment, null).Rows.Count);
+            Assert.Equal("Room 1", this.Get(protocol, ExchangeObjectType.Appointment, "Location=ROOM 1")[0, "Location"]);
+            Assert.Equal(0, this.Get(protocol, ExchangeObjectType.Appointment, "Location=Room").Rows.Count);
+            Assert.Equal("Room 2", this.Get(protocol, ExchangeObjectType.Appointment, null, this.tag + " bud")[0, "Location"]);
+            Assert.Equal(1, this.Get(protocol, ExchangeObjectType.Appointment, "StartDate=2027-01-10;EndDate=2027-01-31").Rows.Count);
+
+            var range = new GetObjectsBinder { Reoccurrences = true, StartDate = "2027-01-11", EndDate = "2027-01-20" };
+            Assert.Equal("Room 1", this.Get(protocol, ExchangeObjectType.Appointment, null, null, range)[0, "Location"]);
+            Assert.Equal(1, this.steps.Dataset("found").Rows.Count);
+            this.steps.Run<DeleteObjectsActivity>(this.Own(new DeleteObjectsBinder { ExchangeObjectType = ExchangeObjectType.Appointment, Query = this.tag }, protocol));
+        }
+
+        [Theory]
+        [InlineData(ExchangeProtocol.WebServices)]
+        [InlineData(ExchangeProtocol.WebDav)]
+        public void NoObjectsFound_IsLoggedAndLeavesAnEmptyDataset(ExchangeProtocol protocol)
+        {
+            Assert.Equal(0, this.Get(protocol, ExchangeObjectType.Contact, null).Rows.Count);
+            this.steps.Run<MoveObjectsActivity>(this.Own(new MoveObjectsBinder { ExchangeObjectType = ExchangeObjectType.Email, Query = this.tag, Folder = "Drafts", ResultDataset = "moved" }, protocol));
+            Assert.Equal(0, this.steps.Dataset("moved").Rows.Count);
+            Assert.Equal(2, this.steps.Task.Log.Count(l => l.StartsWith("NoMessagesCollected")));
+        }
+
+        [Theory]
+        [InlineData(ExchangeProtocol.WebServices)]
+        [InlineData(ExchangeProtocol.WebDav)]
+        public void GetExchangeException_MapsFailures(ExchangeProtocol protocol)
+        {
+            var session = ExchangeJobTests.Mailbox(new CreateSessionBinder(), protocol);
+            session.Password = "wrong";
+            var unauthorized = Assert.Throws<AutoMate.Plugins.Runtime.ActivityException>(() => this.steps.Run<CreateSessionActivity>(session, "x"));
+            Assert.Equal(EmailErrors.ErrorUnauthorizedAccess, unauthorized.Code);
+            Assert.Empty(this.steps.Task.Sessions);
+
+            var missing = this.steps.Fails<DeleteSingleObjectActivity>(this.Own(new DeleteSingleObjectBinder { ObjectID = "AAMk" + this.tag }, protocol));
+            Assert.Equal(EmailErrors.ErrorItemNotFound, missing.Code);
+            Assert.Contains("AAMk" + this.tag, missing.Message);
+
+            this.Create(protocol, SlimExchangeObjectType.Task, "Subject=" + this.tag);
+            String id = (String)this.Get(protocol, ExchangeObjectType.Task, null)[0, "ID"];
+            var unknown = this.steps.Fails<MoveSingleObjectActivity>(this.Own(new MoveSingleObjectBinder { ObjectID = id, Folder = "Archive " + this.tag }, protocol));
+            Assert.Equal(EmailErrors.ErrorUnknownError, unknown.Code);
+            this.steps.Run<DeleteSingleObjectActivity>(this.Own(new DeleteSingleObjectBinder { ObjectID = id }, protocol));
+        }
+
+        [Fact]
+        public void AutoDiscovery_FindsTheEwsUrlForTheAddress()
+        {
+            var session = ExchangeJobTests.Mailbox(new CreateSessionBinder { AutoDiscover = true, RServer = "not used" }, ExchangeProtocol.WebServices);
+            session.RServer = null;
+            this.steps.Run<CreateSessionActivity>(session, "auto");
+            this.Create(ExchangeProtocol.WebServices, SlimExchangeObjectType.Task, "Subject=" + this.tag);
+            var binder = new GetObjectsBinder { ConnectionType = ConnectionType.Session, SessionName = "auto", ProtocolType = ExchangeProtocol.WebServices, ExchangeObjectType = ExchangeObjectType.Task, Query = this.tag, ResultDataset = "found" };
+            this.steps.Run<GetObjectsActivity>(binder);
+            Assert.Equal(this.tag, this.steps.Dataset("found")[0, "Subject"]);
+            this.steps.Run<DeleteObjectsActivity>(this.Own(new DeleteObjectsBinder { ExchangeObjectType = ExchangeObjectType.Task, Query = this.tag }, ExchangeProtocol.WebServices));
+        }
+    }
+}
