@@ -44,9 +44,14 @@ namespace Tests
             return binder;
         }
 
+        /// <summary>"Name=Value", "Name&gt;=Value" or "Name&lt;=Value" items, ';'-separated.</summary>
         public static System.Collections.Generic.List<Property> Properties(String text)
         {
-            return text.Split(';').Select(p => p.Split('=')).Select(p => new Property { Name = p[0], Value = p[1] }).ToList();
+            return text.Split(';').Select(p => System.Text.RegularExpressions.Regex.Match(p, "^(\\w+)(>=|<=|=)(.*)$")).Select(m => new Property
+            {
+                Name = m.Groups[1].Value, Value = m.Groups[3].Value,
+                Operator = m.Groups[2].Value == ">=" ? "GreaterThanOrEquals" : m.Groups[2].Value == "<=" ? "LessThanOrEquals" : null
+            }).ToList();
         }
 
         private String Create(ExchangeProtocol protocol, SlimExchangeObjectType type, String properties)
@@ -75,7 +80,7 @@ namespace Tests
             this.Create(protocol, SlimExchangeObjectType.Appointment, "Subject=" + this.tag + " early;Location=Room 1;StartDate=2027-01-10T10:00:00;EndDate=2027-01-10T11:00:00");
             String late = this.Create(protocol, SlimExchangeObjectType.Appointment, "Subject=" + this.tag + " late;Location=Room 2;StartDate=2027-02-01T09:00:00;EndDate=2027-02-01T10:00:00");
 
-            DataSet found = this.Get(protocol, ExchangeObjectType.Appointment, "StartDate=2027-01-15");
+            DataSet found = this.Get(protocol, ExchangeObjectType.Appointment, "StartDate>=2027-01-15");
             Assert.Equal(1, found.Rows.Count);
             Assert.Equal(new[] { "Body", "EndTime", "ID", "Location", "StartTime", "Subject" }, found.Columns);
             Assert.Equal(late, found[0, "ID"]);
@@ -117,7 +122,7 @@ namespace Tests
 
             this.steps.Run<MoveObjectsActivity>(this.Session(new MoveObjectsBinder
             {
-                ExchangeObjectType = ExchangeObjectType.Task, ObjectProperties = Properties("CommonEnd=2027-03-31"), Query = this.tag, Folder = "Deleted Items", ResultDataset = "moved"
+                ExchangeObjectType = ExchangeObjectType.Task, ObjectProperties = Properties("CommonEnd<=2027-03-31"), Query = this.tag, Folder = "Deleted Items", ResultDataset = "moved"
             }, protocol));
             Assert.Equal(this.tag + " two", this.steps.Dataset("moved")[0, "Subject"]);
             Assert.Equal("2027-03-01", ((String)this.steps.Dataset("moved")[0, "DueDate"]).Substring(0, 10));

@@ -75,7 +75,7 @@ namespace Tests
             Assert.Equal("Room 1", this.Get(protocol, ExchangeObjectType.Appointment, "Location=ROOM 1")[0, "Location"]);
             Assert.Equal(0, this.Get(protocol, ExchangeObjectType.Appointment, "Location=Room").Rows.Count);
             Assert.Equal("Room 2", this.Get(protocol, ExchangeObjectType.Appointment, null, this.tag + " bud")[0, "Location"]);
-            Assert.Equal(1, this.Get(protocol, ExchangeObjectType.Appointment, "StartDate=2027-01-10;EndDate=2027-01-31").Rows.Count);
+            Assert.Equal(1, this.Get(protocol, ExchangeObjectType.Appointment, "StartDate>=2027-01-10;EndDate<=2027-01-31").Rows.Count);
 
             var range = new GetObjectsBinder { Reoccurrences = true, StartDate = "2027-01-11", EndDate = "2027-01-20" };
             Assert.Equal("Room 1", this.Get(protocol, ExchangeObjectType.Appointment, null, null, range)[0, "Location"]);
@@ -105,9 +105,10 @@ namespace Tests
             Assert.Equal(EmailErrors.ErrorUnauthorizedAccess, unauthorized.Code);
             Assert.Empty(this.steps.Task.Sessions);
 
-            var missing = this.steps.Fails<DeleteSingleObjectActivity>(this.Own(new DeleteSingleObjectBinder { ObjectID = "AAMk" + this.tag }, protocol));
+            String missingId = protocol == ExchangeProtocol.WebDav ? "http://127.0.0.1:8080/exchange/alice@localhost/Tasks/" + this.tag + ".eml" : "AAMk" + this.tag;
+            var missing = this.steps.Fails<DeleteSingleObjectActivity>(this.Own(new DeleteSingleObjectBinder { ObjectID = missingId }, protocol));
             Assert.Equal(EmailErrors.ErrorItemNotFound, missing.Code);
-            Assert.Contains("AAMk" + this.tag, missing.Message);
+            Assert.Contains(missingId, missing.Message);
 
             this.Create(protocol, SlimExchangeObjectType.Task, "Subject=" + this.tag);
             String id = (String)this.Get(protocol, ExchangeObjectType.Task, null)[0, "ID"];

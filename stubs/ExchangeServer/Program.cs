@@ -41,6 +41,8 @@ namespace ExchangeServer
             {
                 if (path.StartsWith("/EWS/", StringComparison.OrdinalIgnoreCase))
                     Answer(context, 200, "text/xml", EwsDoor.Handle(user, Encoding.UTF8.GetString(body.ToArray())));
+                else if (path.StartsWith("/exchange/", StringComparison.OrdinalIgnoreCase))
+                    WebDavDoor.Handle(context, body.ToArray());
                 else if (path.StartsWith("/autodiscover/", StringComparison.OrdinalIgnoreCase))
                     Answer(context, 200, "text/xml", String.Format(AutodiscoverAnswer, context.Request.Host.Host));
                 else

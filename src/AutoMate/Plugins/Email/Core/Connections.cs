@@ -75,10 +75,10 @@ namespace AutoMate.Plugins.Email.Core
         }
 
         /// <summary>
-        /// Sends a request and returns the answer's text; an error status fails as
+        /// Sends a request and returns the answer's content; an error status fails as
         /// "The remote server returned an error: (code) reason."
         /// </summary>
-        public static String Send(HttpClient client, HttpRequestMessage request)
+        public static byte[] Send(HttpClient client, HttpRequestMessage request)
         {
             HttpResponseMessage response;
             try
@@ -95,7 +95,7 @@ namespace AutoMate.Plugins.Email.Core
                 throw new WebException(String.Format("The remote server returned an error: ({0}) {1}.",
                     (int)response.StatusCode, response.ReasonPhrase));
             }
-            return response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+            return response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
         }
 
         /// <summary>

@@ -93,7 +93,7 @@ namespace AutoMate.Plugins.Email.Exchange
                 {
                     var post = new HttpRequestMessage(HttpMethod.Post, String.Format("{0}://{1}/autodiscover/autodiscover.xml", scheme, domain));
                     post.Content = new StringContent(body.ToString(), Encoding.UTF8, "text/xml");
-                    var answer = XDocument.Parse(Connections.Send(this.client, post));
+                    var answer = XDocument.Load(new MemoryStream(Connections.Send(this.client, post)));
                     var ewsUrl = answer.Descendants().FirstOrDefault(e => e.Name.LocalName == "EwsUrl");
                     if (ewsUrl != null)
                         return ewsUrl.Value;
@@ -239,7 +239,7 @@ namespace AutoMate.Plugins.Email.Exchange
 
             var post = new HttpRequestMessage(HttpMethod.Post, this.url);
             post.Content = new StringContent(envelope.ToString(), Encoding.UTF8, "text/xml");
-            var answer = XDocument.Parse(Connections.Send(this.client, post)).Descendants(Soap + "Body").First().Elements().First();
+            var answer = XDocument.Load(new MemoryStream(Connections.Send(this.client, post))).Descendants(Soap + "Body").First().Elements().First();
 
             var error = answer.Descendants().FirstOrDefault(e => (String)e.Attribute("ResponseClass") == "Error");
             if (error != null)
