@@ -1,6 +1,5 @@
 // Stand-in for an Exchange server: the WebDAV door at /exchange/MAILBOX/FOLDER/ITEM.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;

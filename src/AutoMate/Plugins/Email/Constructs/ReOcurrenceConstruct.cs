@@ -1,7 +1,4 @@
 using System;
-using AutoMate.Plugins.Email.Actions;
-using AutoMate.Plugins.Email.Core;
-using AutoMate.Plugins.Email.Smtp;
 
 namespace AutoMate.Plugins.Email.Constructs
 {

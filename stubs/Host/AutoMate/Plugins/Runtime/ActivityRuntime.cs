@@ -22,7 +22,6 @@ namespace AutoMate.Plugins.Runtime
         public void Run(ExecuteArgs args)
         {
             this.ExecuteStep(args);
-            this.Progress = 100;
         }
 
         protected abstract void ExecuteStep(ExecuteArgs args);

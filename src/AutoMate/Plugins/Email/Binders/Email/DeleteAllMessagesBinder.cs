@@ -1,6 +1,3 @@
-using System;
-using AutoMate.Plugins.Email.Actions;
-
 namespace AutoMate.Plugins.Email.Binders.Email
 {
     /// <summary>

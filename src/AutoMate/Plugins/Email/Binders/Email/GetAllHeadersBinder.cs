@@ -1,5 +1,4 @@
 using System;
-using AutoMate.Plugins.Email.Actions;
 
 namespace AutoMate.Plugins.Email.Binders.Email
 {

@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using AutoMate.Plugins.Email.Actions;
-using AutoMate.Plugins.Email.Data;
-
 namespace AutoMate.Plugins.Email.Binders.Exchange
 {
     /// <summary>

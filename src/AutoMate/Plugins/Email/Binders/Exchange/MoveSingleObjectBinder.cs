@@ -1,7 +1,4 @@
 using System;
-using System.Collections.Generic;
-using AutoMate.Plugins.Email.Actions;
-using AutoMate.Plugins.Email.Data;
 
 namespace AutoMate.Plugins.Email.Binders.Exchange
 {
