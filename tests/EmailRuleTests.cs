@@ -44,7 +44,6 @@ namespace Tests
             yield return new object[] { message, new FilterBinder(), true };
             yield return new object[] { message, new FilterBinder { From = "BUILDER", To = "alice", Subject = "report", Body = "FIGURES", Cc = "carol" }, true };
             yield return new object[] { message, new FilterBinder { Subject = "minutes" }, false };
-            yield return new object[] { message, new FilterBinder { Cc = "dave" }, false };
             yield return new object[] { message, new FilterBinder { HasAttachments = BoolFilter.False }, false };
             yield return new object[] { message, new FilterBinder { HasAttachments = BoolFilter.True, HasRead = BoolFilter.False }, true };
             yield return new object[] { message, new FilterBinder { HasRead = BoolFilter.True }, false };

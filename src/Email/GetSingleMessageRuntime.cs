@@ -53,8 +53,8 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
             int messageNumber = -1;
 
             // MessageID mode keeps messageNumber at -1 and passes the ID string; any other mode
-            // parses the ID as an integer, so a non-numeric ID throws FormatException here, outside the try
-            // block.
+            // parses the ID as an integer, so a non-numeric ID throws FormatException here,
+            // outside the try block.
             if (binder.MessageMode == Actions.MessageMode.MessageID)
                 messageID = binder.MessageID;
             else
