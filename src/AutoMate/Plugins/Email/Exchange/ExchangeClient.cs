@@ -52,14 +52,11 @@ namespace AutoMate.Plugins.Email.Exchange
             { ExchangeObjectType.Task, new[] { "Task", "tasks" } }
         };
 
-        private readonly ExchangeServerConstruct server;
-        private HttpClient client;
         private String url;
         private Dictionary<String, XElement> messages = new Dictionary<String, XElement>();
 
-        public ExchangeClient(ExchangeServerConstruct server)
+        public ExchangeClient(ExchangeServerConstruct server) : base(server)
         {
-            this.server = server;
         }
 
         /// <summary>
@@ -67,11 +64,11 @@ namespace AutoMate.Plugins.Email.Exchange
         /// </summary>
         public override void Connect()
         {
-            this.client = Connections.CreateHttpClient(this.server);
-            this.url = this.server.UseAutoDiscovery ? this.Discover() : this.server.ExternalEWSUrl;
+            this.Client = Connections.CreateHttpClient(this.Server);
+            this.url = this.Server.UseAutoDiscovery ? this.Discover() : this.Server.ExternalEWSUrl;
             this.Call(new XElement(M + "GetFolder",
                 new XElement(M + "FolderShape", new XElement(T + "BaseShape", "IdOnly")),
-                new XElement(M + "FolderIds", this.Folder(this.server.CurrentFolder))));
+                new XElement(M + "FolderIds", this.Folder(this.Server.CurrentFolder))));
         }
 
         /// <summary>
@@ -80,10 +77,10 @@ namespace AutoMate.Plugins.Email.Exchange
         /// </summary>
         private String Discover()
         {
-            String domain = this.server.EmailAddress.Substring(this.server.EmailAddress.IndexOf('@') + 1);
+            String domain = this.Server.EmailAddress.Substring(this.Server.EmailAddress.IndexOf('@') + 1);
             XNamespace request = "http://schemas.microsoft.com/exchange/autodiscover/outlook/requestschema/2006";
             var body = new XElement(request + "Autodiscover", new XElement(request + "Request",
-                new XElement(request + "EMailAddress", this.server.EmailAddress),
+                new XElement(request + "EMailAddress", this.Server.EmailAddress),
                 new XElement(request + "AcceptableResponseSchema", "http://schemas.microsoft.com/exchange/autodiscover/outlook/responseschema/2006a")));
 
             Exception failure = null;
@@ -93,7 +90,7 @@ namespace AutoMate.Plugins.Email.Exchange
                 {
                     var post = new HttpRequestMessage(HttpMethod.Post, String.Format("{0}://{1}/autodiscover/autodiscover.xml", scheme, domain));
                     post.Content = new StringContent(body.ToString(), Encoding.UTF8, "text/xml");
-                    var answer = XDocument.Load(new MemoryStream(Connections.Send(this.client, post)));
+                    var answer = XDocument.Load(new MemoryStream(Connections.Send(this.Client, post)));
                     var ewsUrl = answer.Descendants().FirstOrDefault(e => e.Name.LocalName == "EwsUrl");
                     if (ewsUrl != null)
                         return ewsUrl.Value;
@@ -118,7 +115,7 @@ namespace AutoMate.Plugins.Email.Exchange
 
         protected override IList<String> MessageIds()
         {
-            this.messages = this.FindItems(this.server.CurrentFolder).ToDictionary(i => i.Element(T + "ItemId").Attribute("Id").Value);
+            this.messages = this.FindItems(this.Server.CurrentFolder).ToDictionary(i => i.Element(T + "ItemId").Attribute("Id").Value);
             return this.messages.Keys.ToList();
         }
 
@@ -218,8 +215,8 @@ namespace AutoMate.Plugins.Email.Exchange
         {
             var folder = new XElement(T + "DistinguishedFolderId",
                 new XAttribute("Id", String.IsNullOrEmpty(name) ? "inbox" : name.Replace(" ", String.Empty).ToLowerInvariant()));
-            if (String.IsNullOrEmpty(this.server.Impersonate) && !String.IsNullOrEmpty(this.server.EmailAddress))
-                folder.Add(new XElement(T + "Mailbox", new XElement(T + "EmailAddress", this.server.EmailAddress)));
+            if (String.IsNullOrEmpty(this.Server.Impersonate) && !String.IsNullOrEmpty(this.Server.EmailAddress))
+                folder.Add(new XElement(T + "Mailbox", new XElement(T + "EmailAddress", this.Server.EmailAddress)));
             return folder;
         }
 
@@ -230,16 +227,16 @@ namespace AutoMate.Plugins.Email.Exchange
         private XElement Call(XElement operation)
         {
             var header = new XElement(Soap + "Header");
-            if (!String.IsNullOrEmpty(this.server.Version))
-                header.Add(new XElement(T + "RequestServerVersion", new XAttribute("Version", this.server.Version)));
-            if (!String.IsNullOrEmpty(this.server.Impersonate))
-                header.Add(new XElement(T + "ExchangeImpersonation", new XElement(T + "ConnectingSID", new XElement(T + "PrimarySmtpAddress", this.server.Impersonate))));
+            if (!String.IsNullOrEmpty(this.Server.Version))
+                header.Add(new XElement(T + "RequestServerVersion", new XAttribute("Version", this.Server.Version)));
+            if (!String.IsNullOrEmpty(this.Server.Impersonate))
+                header.Add(new XElement(T + "ExchangeImpersonation", new XElement(T + "ConnectingSID", new XElement(T + "PrimarySmtpAddress", this.Server.Impersonate))));
             var envelope = new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "m", M), new XAttribute(XNamespace.Xmlns + "t", T),
                 header, new XElement(Soap + "Body", operation));
 
             var post = new HttpRequestMessage(HttpMethod.Post, this.url);
             post.Content = new StringContent(envelope.ToString(), Encoding.UTF8, "text/xml");
-            var answer = XDocument.Load(new MemoryStream(Connections.Send(this.client, post))).Descendants(Soap + "Body").First().Elements().First();
+            var answer = XDocument.Load(new MemoryStream(Connections.Send(this.Client, post))).Descendants(Soap + "Body").First().Elements().First();
 
             var error = answer.Descendants().FirstOrDefault(e => (String)e.Attribute("ResponseClass") == "Error");
             if (error != null)

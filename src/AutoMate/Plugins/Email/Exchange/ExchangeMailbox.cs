@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using AutoMate.Plugins.Email.Actions;
 using AutoMate.Plugins.Email.Constructs;
 using AutoMate.Plugins.Email.Core;
@@ -18,6 +19,16 @@ namespace AutoMate.Plugins.Email.Exchange
     /// </summary>
     public abstract class ExchangeMailbox : MailboxClient, IExchange
     {
+        protected ExchangeMailbox(ExchangeServerConstruct server)
+        {
+            this.Server = server;
+        }
+
+        protected ExchangeServerConstruct Server { get; private set; }
+
+        /// <summary>The HTTP client that Connect makes.</summary>
+        protected HttpClient Client { get; set; }
+
         public abstract void Connect();
 
         public abstract void SendEmail(MessageConstruct message);

@@ -51,20 +51,17 @@ namespace AutoMate.Plugins.Email.Exchange
             { ExchangeObjectType.Task, new[] { "Tasks", "urn:content-classes:task" } }
         };
 
-        private readonly ExchangeServerConstruct server;
-        private HttpClient client;
         private Dictionary<String, Dictionary<XName, String>> messages = new Dictionary<String, Dictionary<XName, String>>();
 
-        public WebdavClient(ExchangeServerConstruct server)
+        public WebdavClient(ExchangeServerConstruct server) : base(server)
         {
-            this.server = server;
         }
 
         /// <summary>Reads the current folder to check the logon.</summary>
         public override void Connect()
         {
-            this.client = Connections.CreateHttpClient(this.server);
-            this.Request("PROPFIND", this.FolderUrl(this.server.CurrentFolder), "0", null, null);
+            this.Client = Connections.CreateHttpClient(this.Server);
+            this.Request("PROPFIND", this.FolderUrl(this.Server.CurrentFolder), "0", null, null);
         }
 
         public override void SendEmail(MessageConstruct message)
@@ -73,7 +70,7 @@ namespace AutoMate.Plugins.Email.Exchange
             MimeMapping.ToMime(message).WriteTo(mime);
             String draft = this.FolderUrl("Drafts") + Guid.NewGuid().ToString("N") + ".eml";
             this.Request("PUT", draft, null, new ByteArrayContent(mime.ToArray()), null);
-            this.Request("MOVE", draft, null, null, this.server.MailBoxURL.TrimEnd('/') + "/" + Uri.EscapeDataString("##DavMailSubmissionURI##") + "/");
+            this.Request("MOVE", draft, null, null, this.Server.MailBoxURL.TrimEnd('/') + "/" + Uri.EscapeDataString("##DavMailSubmissionURI##") + "/");
         }
 
         protected override String ColumnName(ExchangeObjectType type, String name)
@@ -84,7 +81,7 @@ namespace AutoMate.Plugins.Email.Exchange
 
         protected override IList<String> MessageIds()
         {
-            this.messages = this.List(this.server.CurrentFolder);
+            this.messages = this.List(this.Server.CurrentFolder);
             return this.messages.Keys.ToList();
         }
 
@@ -164,7 +161,7 @@ namespace AutoMate.Plugins.Email.Exchange
 
         private String FolderUrl(String folder)
         {
-            return this.server.MailBoxURL.TrimEnd('/') + "/" + Uri.EscapeDataString(String.IsNullOrEmpty(folder) ? "Inbox" : folder) + "/";
+            return this.Server.MailBoxURL.TrimEnd('/') + "/" + Uri.EscapeDataString(String.IsNullOrEmpty(folder) ? "Inbox" : folder) + "/";
         }
 
         private byte[] Request(String method, String url, String depth, HttpContent content, String destination)
@@ -177,7 +174,7 @@ namespace AutoMate.Plugins.Email.Exchange
                 request.Headers.Add("Destination", destination);
             if (method == "PROPFIND")
                 request.Content = new StringContent("<?xml version=\"1.0\"?><D:propfind xmlns:D=\"DAV:\"><D:allprop/></D:propfind>", Encoding.UTF8, "text/xml");
-            return Connections.Send(this.client, request);
+            return Connections.Send(this.Client, request);
         }
 
         /// <summary>"urn:schemas:contacts:sn" is sn in the urn:schemas:contacts: namespace.</summary>
