@@ -339,9 +339,8 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
             }
             else if (errorMessage.Contains("the remote server returned an error: (404) not found"))
             {
-                // Uses args[0] as the item name; a caller that passes no args gets an
-                // IndexOutOfRangeException on a 404.
-                throw new ActivityException(Actions.EmailErrors.ErrorItemNotFound, R.ErrorExchangeObjectNotFound_f, args[0]);
+                // Names the item when the caller passes one, else the failure's own text.
+                throw new ActivityException(Actions.EmailErrors.ErrorItemNotFound, R.ErrorExchangeObjectNotFound_f, args.Length > 0 ? args[0] : ex.Message);
             }
             else
             {

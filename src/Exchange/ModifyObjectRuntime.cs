@@ -142,7 +142,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
             }
             catch (Exception ex)
             {
-                this.GetExchangeException(ex);
+                this.GetExchangeException(ex, binder.ObjectID);
             }
 
             this.Progress = 90;

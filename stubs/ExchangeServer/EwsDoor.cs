@@ -1,6 +1,7 @@
 // Stand-in for an Exchange server: the EWS door, answering the operations the plug-in sends.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -47,9 +48,15 @@ namespace ExchangeServer
                 case "GetFolder":
                     String folderId = FolderOf(mailbox, operation.Element(M + "FolderIds"));
                     return Success(name, new XElement(M + "Folders", new XElement(T + "Folder", new XElement(T + "FolderId", new XAttribute("Id", folderId)))));
+                case "FindFolder":
+                    String displayName = (String)operation.Descendants(T + "Constant").First().Attribute("Value");
+                    var found = MailStore.FolderNames.Where(f => f.Split('/').Last().Equals(displayName, StringComparison.OrdinalIgnoreCase));
+                    return Success(name, new XElement(M + "RootFolder", new XElement(T + "Folders",
+                        found.Select(f => new XElement(T + "Folder", new XElement(T + "FolderId", new XAttribute("Id", MailStore.Key(f))))))));
                 case "FindItem":
                     var folder = MailStore.Folder(mailbox, FolderOf(mailbox, operation.Element(M + "ParentFolderIds")));
-                    return Success(name, new XElement(M + "RootFolder", new XElement(T + "Items", folder.Select(i => Shown(i, false)))));
+                    bool idOnly = operation.Descendants(T + "BaseShape").First().Value == "IdOnly";
+                    return Success(name, new XElement(M + "RootFolder", new XElement(T + "Items", folder.Select(i => Found(i, idOnly)))));
                 case "GetItem":
                     bool mime = operation.Descendants(T + "IncludeMimeContent").Any(e => e.Value == "true");
                     items.Add(Ids(operation).Select(id => Shown(Item(id), mime)));
@@ -67,6 +74,7 @@ namespace ExchangeServer
                             continue;
                         }
                         content?.Remove();
+                        CheckDates(sent);
                         var item = new StoredItem { Xml = sent, Mime = bytes };
                         item.Name = item.Id + ".eml";
                         sent.AddFirst(new XElement(T + "ItemId", new XAttribute("Id", item.Id)));
@@ -78,6 +86,7 @@ namespace ExchangeServer
                     foreach (XElement change in operation.Descendants(T + "ItemChange"))
                     {
                         var item = Item((String)change.Element(T + "ItemId").Attribute("Id"));
+                        CheckDates(change);
                         foreach (XElement set in change.Descendants(T + "SetItemField"))
                             Merge(item.Xml, set.Elements().Last());
                         items.Add(IdOnly(item));
@@ -109,9 +118,10 @@ namespace ExchangeServer
                 new XElement(M + "ResponseCode", "NoError"), content);
         }
 
+        /// <summary>The folder a DistinguishedFolderId (a well-known one) or FolderId names.</summary>
         private static String FolderOf(String mailbox, XElement ids)
         {
-            String folder = (String)ids.Descendants(T + "DistinguishedFolderId").First().Attribute("Id");
+            String folder = (String)ids.Elements().First().Attribute("Id");
             if (MailStore.Folder(mailbox, folder) == null)
                 throw Error("ErrorFolderNotFound", "The folder " + folder + " was not found.");
             return folder;
@@ -143,6 +153,27 @@ namespace ExchangeServer
             if (mime && item.Mime != null)
                 shown.Element(T + "ItemId").AddAfterSelf(new XElement(T + "MimeContent", Convert.ToBase64String(item.Mime)));
             return shown;
+        }
+
+        /// <summary>
+        /// An item as FindItem shows it: its ID alone, or all but its body (FindItem never returns
+        /// a body).
+        /// </summary>
+        private static XElement Found(StoredItem item, bool idOnly)
+        {
+            var shown = idOnly ? IdOnly(item) : Shown(item, false);
+            shown.Element(T + "Body")?.Remove();
+            return shown;
+        }
+
+        /// <summary>Dates must be xs:dateTime values, as the EWS schema has them.</summary>
+        private static void CheckDates(XElement item)
+        {
+            foreach (XElement date in item.Descendants().Where(e => new[] { "Start", "End", "StartDate", "DueDate" }.Contains(e.Name.LocalName)))
+            {
+                if (!DateTime.TryParseExact(date.Value, "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
+                    throw Error("ErrorSchemaValidation", "The request failed schema validation: '" + date.Value + "' is not a valid dateTime.");
+            }
         }
 
         private static XElement IdOnly(StoredItem item)

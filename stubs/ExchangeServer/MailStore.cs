@@ -23,12 +23,13 @@ namespace ExchangeServer
     }
 
     /// <summary>
-    /// The mailboxes of alice and bob, each with its folders, keyed by the folder's name without
-    /// spaces in lower case ("Sent Items" is sentitems).
+    /// The mailboxes of alice and bob, each with the well-known folders and one of the user's own
+    /// (Projects, in the Inbox), keyed by the folder's path without spaces in lower case ("Sent
+    /// Items" is sentitems).
     /// </summary>
     public static class MailStore
     {
-        public static readonly String[] FolderNames = { "Inbox", "Sent Items", "Deleted Items", "Drafts", "Calendar", "Contacts", "Tasks" };
+        public static readonly String[] FolderNames = { "Inbox", "Sent Items", "Deleted Items", "Drafts", "Calendar", "Contacts", "Tasks", "Inbox/Projects" };
 
         private static readonly Dictionary<String, Dictionary<String, List<StoredItem>>> Mailboxes =
             new[] { "alice", "bob" }.ToDictionary(user => user,

@@ -1,5 +1,8 @@
-// Stand-in for an Exchange server: the WebDAV door at /exchange/MAILBOX/FOLDER/ITEM.
+// Stand-in for an Exchange server: the WebDAV door at /exchange/MAILBOX/FOLDER/ITEM, where a
+// folder may be a path ("Inbox/Projects").
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -8,25 +11,26 @@ using Microsoft.AspNetCore.Http;
 namespace ExchangeServer
 {
     /// <summary>
-    /// Keeps each item's WebDAV properties and MIME content as they were sent and returns them,
-    /// with the store's receive time; a message moved to the submission URI is delivered.
+    /// Keeps each item's WebDAV properties and MIME content (of an upload typed message/rfc822) as
+    /// they were sent and returns them, with the store's receive time; dates must be typed
+    /// dateTime.tz; a message moved to the submission URI is delivered.
     /// </summary>
     public static class WebDavDoor
     {
         private static readonly XNamespace D = "DAV:";
+        private static readonly XNamespace Types = "urn:uuid:c2f41010-65b3-11d1-a29f-00aa00c14882/";
 
         public static void Handle(HttpContext context, byte[] body)
         {
             var request = context.Request;
-            String[] parts = request.Path.Value.Split('/', StringSplitOptions.RemoveEmptyEntries);
-            String user = parts.Length > 1 ? MailStore.User(parts[1]) : null;
-            var folder = parts.Length > 2 ? MailStore.Folder(user, parts[2]) : null;
+            String[] parts;
+            String path, name;
+            var folder = Locate(request.Path.Value, out parts, out path, out name);
             if (folder == null)
             {
                 Program.Answer(context, 404, "text/plain", "Not found");
                 return;
             }
-            String name = parts.Length > 3 ? parts[3] : null;
             var item = name == null ? null : folder.FirstOrDefault(i => i.Name == name);
 
             switch (request.Method)
@@ -38,24 +42,28 @@ namespace ExchangeServer
                         Program.Answer(context, 404, "text/plain", "Not found");
                     else
                         Program.Answer(context, 207, "text/xml", new XElement(D + "multistatus",
-                            new XElement(D + "response", new XElement(D + "href", Href(parts, null)),
+                            new XElement(D + "response", new XElement(D + "href", Href(parts, path, null)),
                                 new XElement(D + "propstat", new XElement(D + "prop", new XElement(D + "resourcetype", new XElement(D + "collection"))))),
-                            items.Select(i => Response(parts, i))).ToString());
+                            items.Select(i => Response(parts, path, i))).ToString());
                     return;
                 case "PROPPATCH":
+                    var props = XDocument.Load(new MemoryStream(body)).Root.Elements(D + "set").Elements(D + "prop").Elements().ToList();
+                    if (props.Any(p => new[] { "dtstart", "dtend", "commonstart", "commonend" }.Contains(p.Name.LocalName) && ((String)p.Attribute(Types + "dt") != "dateTime.tz" ||
+                        !DateTime.TryParseExact(p.Value, "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))))
+                    {
+                        Program.Answer(context, 400, "text/plain", "A date is not typed dateTime.tz");
+                        return;
+                    }
                     if (item == null)
                         folder.Add(item = new StoredItem { Name = name });
-                    var update = XDocument.Load(new MemoryStream(body)).Root;
-                    foreach (XElement prop in update.Elements(D + "set").Elements(D + "prop").Elements())
+                    foreach (XElement prop in props)
                         item.Props[prop.Name.NamespaceName + prop.Name.LocalName] = prop.Value;
-                    foreach (XElement prop in update.Elements(D + "remove").Elements(D + "prop").Elements())
-                        item.Props.Remove(prop.Name.NamespaceName + prop.Name.LocalName);
-                    Program.Answer(context, 207, "text/xml", new XElement(D + "multistatus", Response(parts, item)).ToString());
+                    Program.Answer(context, 207, "text/xml", new XElement(D + "multistatus", Response(parts, path, item)).ToString());
                     return;
                 case "PUT":
                     if (item == null)
                         folder.Add(item = new StoredItem { Name = name });
-                    item.Mime = body;
+                    item.Mime = (request.ContentType ?? String.Empty).StartsWith("message/rfc822") ? body : null;
                     Program.Answer(context, 201, "text/plain", null);
                     return;
             }
@@ -76,22 +84,23 @@ namespace ExchangeServer
                     Program.Answer(context, 204, "text/plain", null);
                     return;
                 case "MOVE":
-                    String[] target = Uri.UnescapeDataString(new Uri(request.Headers["Destination"]).AbsolutePath).Split('/', StringSplitOptions.RemoveEmptyEntries);
-                    if (target.Length > 2 && target[2] == "##DavMailSubmissionURI##")
+                    String[] target;
+                    String targetName;
+                    var to = Locate(PathString.FromUriComponent(new Uri(request.Headers["Destination"])).Value, out target, out _, out targetName);
+                    if (target.Length > 2 && target[2] == "##DavMailSubmissionURI##" && item.Mime != null)
                     {
                         folder.Remove(item);
-                        MailStore.Deliver(item.Mime, user, true);
+                        MailStore.Deliver(item.Mime, MailStore.User(parts[1]), true);
                         Program.Answer(context, 201, "text/plain", null);
                         return;
                     }
-                    var to = target.Length > 3 ? MailStore.Folder(MailStore.User(target[1]), target[2]) : null;
-                    if (to == null)
+                    if (to == null || targetName == null)
                     {
-                        Program.Answer(context, 409, "text/plain", "No such folder");
+                        Program.Answer(context, 409, "text/plain", "No such folder, or not a message");
                         return;
                     }
                     folder.Remove(item);
-                    item.Name = target[3];
+                    item.Name = targetName;
                     to.Add(item);
                     Program.Answer(context, 201, "text/plain", null);
                     return;
@@ -99,17 +108,38 @@ namespace ExchangeServer
             Program.Answer(context, 405, "text/plain", "Method not allowed");
         }
 
-        private static String Href(String[] parts, StoredItem item)
+        /// <summary>
+        /// The folder of a path /exchange/MAILBOX/FOLDER[/ITEM] (null when the store has none),
+        /// with the path's segments, the folder's path and the item's name (null for the folder).
+        /// </summary>
+        private static List<StoredItem> Locate(String url, out String[] parts, out String path, out String name)
         {
-            return "/exchange/" + parts[1] + "/" + Uri.EscapeDataString(parts[2]) + "/" + (item == null ? String.Empty : Uri.EscapeDataString(item.Name));
+            parts = url.Split('/', StringSplitOptions.RemoveEmptyEntries);
+            String user = parts.Length > 1 ? MailStore.User(parts[1]) : null;
+            path = String.Join("/", parts.Skip(2));
+            name = null;
+            var folder = MailStore.Folder(user, path);
+            if (folder == null && parts.Length > 3)
+            {
+                path = String.Join("/", parts.Skip(2).Take(parts.Length - 3));
+                name = parts[parts.Length - 1];
+                folder = MailStore.Folder(user, path);
+            }
+            return folder;
+        }
+
+        private static String Href(String[] parts, String path, StoredItem item)
+        {
+            return "/exchange/" + parts[1] + "/" + String.Join("/", path.Split('/').Select(Uri.EscapeDataString)) + "/" +
+                (item == null ? String.Empty : Uri.EscapeDataString(item.Name));
         }
 
         /// <summary>An item's properties as they were set, and its receive time.</summary>
-        private static XElement Response(String[] parts, StoredItem item)
+        private static XElement Response(String[] parts, String path, StoredItem item)
         {
             var prop = new XElement(D + "prop", item.Props.Select(p => new XElement(Name(p.Key), p.Value)));
             prop.Add(new XElement(XName.Get("datereceived", "urn:schemas:httpmail:"), item.Received.ToString("yyyy-MM-ddTHH:mm:ssZ")));
-            return new XElement(D + "response", new XElement(D + "href", Href(parts, item)),
+            return new XElement(D + "response", new XElement(D + "href", Href(parts, path, item)),
                 new XElement(D + "propstat", prop, new XElement(D + "status", "HTTP/1.1 200 OK")));
         }
 

@@ -86,7 +86,7 @@ namespace AutoMate.Plugins.Email.Core
             }
             catch (Exception e)
             {
-                throw Translate(e);
+                throw Translate(e, "The remote name could not be resolved: '" + request.RequestUri.Host + "'");
             }
 
             if (!response.IsSuccessStatusCode)
@@ -98,9 +98,10 @@ namespace AutoMate.Plugins.Email.Core
         }
 
         /// <summary>
-        /// Words a failure as the error mapping of the steps knows it; others pass as they are.
+        /// Words a failure as the error mapping of the steps knows it (a name that does not
+        /// resolve as notFound says); others pass as they are.
         /// </summary>
-        public static Exception Translate(Exception e)
+        public static Exception Translate(Exception e, String notFound = "No such host is known.")
         {
             var socket = Inner<SocketException>(e);
             if (Inner<AuthenticationException>(e) != null)
@@ -113,7 +114,7 @@ namespace AutoMate.Plugins.Email.Core
             if (socket != null && socket.SocketErrorCode == SocketError.ConnectionRefused)
                 return new IOException("No connection could be made because the target machine actively refused it.", e);
             if (socket != null && (socket.SocketErrorCode == SocketError.HostNotFound || socket.SocketErrorCode == SocketError.NoData || socket.SocketErrorCode == SocketError.TryAgain))
-                return new IOException("No such host is known.", e);
+                return new IOException(notFound, e);
             return e;
         }
 

@@ -41,8 +41,8 @@ namespace AutoMate.Plugins.Email.Core
         }
 
         /// <summary>
-        /// Saves the message's attachments as the options say and returns their full paths,
-        /// ';'-separated; without saving, their names.
+        /// Saves the message's attachments as the options say (making their folder when missing)
+        /// and returns their full paths, ';'-separated; without saving, their names.
         /// </summary>
         public static String SaveAttachments(MimeMessage message, AttachmentOptionsConstruct options)
         {
@@ -50,6 +50,8 @@ namespace AutoMate.Plugins.Email.Core
                 return String.Join(";", message.Attachments.Select(FileName));
 
             var paths = new List<String>();
+            if (!String.IsNullOrEmpty(options.Destination))
+                Directory.CreateDirectory(options.Destination);
             foreach (MimeEntity attachment in message.Attachments)
             {
                 String path = SavePath(options.Destination, FileName(attachment), options.Mode);

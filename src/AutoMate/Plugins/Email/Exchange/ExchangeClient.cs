@@ -52,6 +52,8 @@ namespace AutoMate.Plugins.Email.Exchange
             { ExchangeObjectType.Task, new[] { "Task", "tasks" } }
         };
 
+        private static readonly String[] WellKnownFolders = { "calendar", "contacts", "deleteditems", "drafts", "inbox", "journal", "junkemail", "msgfolderroot", "notes", "outbox", "sentitems", "tasks" };
+
         private String url;
         private Dictionary<String, XElement> messages = new Dictionary<String, XElement>();
 
@@ -115,7 +117,7 @@ namespace AutoMate.Plugins.Email.Exchange
 
         protected override IList<String> MessageIds()
         {
-            this.messages = this.FindItems(this.Server.CurrentFolder).ToDictionary(i => i.Element(T + "ItemId").Attribute("Id").Value);
+            this.messages = this.FindItems(this.Server.CurrentFolder, "AllProperties").ToDictionary(i => i.Element(T + "ItemId").Attribute("Id").Value);
             return this.messages.Keys.ToList();
         }
 
@@ -146,10 +148,19 @@ namespace AutoMate.Plugins.Email.Exchange
                 new XElement(M + "ItemIds", ids.Select(id => new XElement(T + "ItemId", new XAttribute("Id", id))))));
         }
 
+        /// <summary>
+        /// Finds the IDs in the kind's folder, then reads the items with one GetItem (FindItem
+        /// leaves out the body).
+        /// </summary>
         protected override List<Dictionary<String, String>> ListObjects(ExchangeObjectType type)
         {
             var objects = new List<Dictionary<String, String>>();
-            foreach (XElement item in this.FindItems(Kinds[type][1]))
+            var ids = this.FindItems(Kinds[type][1], "IdOnly").Select(i => new XElement(i.Element(T + "ItemId"))).ToList();
+            if (ids.Count == 0)
+                return objects;
+            var answer = this.Call(new XElement(M + "GetItem",
+                new XElement(M + "ItemShape", new XElement(T + "BaseShape", "AllProperties")), new XElement(M + "ItemIds", ids)));
+            foreach (XElement item in answer.Descendants(M + "Items").Elements())
             {
                 var values = new Dictionary<String, String>(StringComparer.OrdinalIgnoreCase);
                 values["ID"] = item.Element(T + "ItemId").Attribute("Id").Value;
@@ -199,25 +210,42 @@ namespace AutoMate.Plugins.Email.Exchange
             return answer.Descendants(T + "ItemId").First().Attribute("Id").Value;
         }
 
-        private IEnumerable<XElement> FindItems(String folder)
+        private IEnumerable<XElement> FindItems(String folder, String shape)
         {
             var answer = this.Call(new XElement(M + "FindItem", new XAttribute("Traversal", "Shallow"),
-                new XElement(M + "ItemShape", new XElement(T + "BaseShape", "AllProperties")),
+                new XElement(M + "ItemShape", new XElement(T + "BaseShape", shape)),
                 new XElement(M + "ParentFolderIds", this.Folder(folder))));
             return answer.Descendants(T + "Items").Elements();
         }
 
         /// <summary>
         /// A well-known folder by its name ("Deleted Items" is deleteditems), in the mailbox of the
-        /// address unless another is impersonated.
+        /// address unless another is impersonated; any other folder is found by its display name.
         /// </summary>
         private XElement Folder(String name)
         {
-            var folder = new XElement(T + "DistinguishedFolderId",
-                new XAttribute("Id", String.IsNullOrEmpty(name) ? "inbox" : name.Replace(" ", String.Empty).ToLowerInvariant()));
+            String id = String.IsNullOrEmpty(name) ? "inbox" : name.Replace(" ", String.Empty).ToLowerInvariant();
+            if (!WellKnownFolders.Contains(id))
+                return this.FindFolder(name);
+            var folder = new XElement(T + "DistinguishedFolderId", new XAttribute("Id", id));
             if (String.IsNullOrEmpty(this.Server.Impersonate) && !String.IsNullOrEmpty(this.Server.EmailAddress))
                 folder.Add(new XElement(T + "Mailbox", new XElement(T + "EmailAddress", this.Server.EmailAddress)));
             return folder;
+        }
+
+        /// <summary>The ID of the folder under the mailbox's root that has that display name.</summary>
+        private XElement FindFolder(String name)
+        {
+            var answer = this.Call(new XElement(M + "FindFolder", new XAttribute("Traversal", "Deep"),
+                new XElement(M + "FolderShape", new XElement(T + "BaseShape", "IdOnly")),
+                new XElement(M + "Restriction", new XElement(T + "IsEqualTo",
+                    new XElement(T + "FieldURI", new XAttribute("FieldURI", "folder:DisplayName")),
+                    new XElement(T + "FieldURIOrConstant", new XElement(T + "Constant", new XAttribute("Value", name))))),
+                new XElement(M + "ParentFolderIds", this.Folder("msgfolderroot"))));
+            var folder = answer.Descendants(T + "FolderId").FirstOrDefault();
+            if (folder == null)
+                throw new InvalidOperationException("The folder " + name + " was not found.");
+            return new XElement(folder);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using AutoMate.Plugins.Email.Actions;
@@ -19,6 +20,9 @@ namespace AutoMate.Plugins.Email.Exchange
     /// </summary>
     public abstract class ExchangeMailbox : MailboxClient, IExchange
     {
+        /// <summary>The columns that hold a date and time.</summary>
+        protected static readonly String[] DateColumns = { "StartTime", "EndTime", "StartDate", "DueDate" };
+
         protected ExchangeMailbox(ExchangeServerConstruct server)
         {
             this.Server = server;
@@ -230,11 +234,19 @@ namespace AutoMate.Plugins.Email.Exchange
                    (String.IsNullOrEmpty(range.StartDate) || Compare(values["EndTime"], range.StartDate) >= 0);
         }
 
+        /// <summary>
+        /// The column values to write; a date, typed in the current culture, goes as an ISO date
+        /// and time in UTC.
+        /// </summary>
         private Dictionary<String, String> Values(ExchangeObjectType type, List<Property> properties)
         {
             var values = new Dictionary<String, String>(StringComparer.OrdinalIgnoreCase);
             foreach (Property property in properties ?? new List<Property>())
-                values[this.ColumnName(type, property.Name ?? String.Empty)] = property.Value;
+            {
+                String column = this.ColumnName(type, property.Name ?? String.Empty);
+                values[column] = DateColumns.Contains(column, StringComparer.OrdinalIgnoreCase) ?
+                    Convert.ToDateTime(property.Value).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture) : property.Value;
+            }
             return values;
         }
 

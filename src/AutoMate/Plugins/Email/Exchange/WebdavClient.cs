@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
 using System.Xml.Linq;
 using AutoMate.Plugins.Email.Actions;
@@ -22,6 +23,7 @@ namespace AutoMate.Plugins.Email.Exchange
     public class WebdavClient : ExchangeMailbox
     {
         private static readonly XNamespace D = "DAV:";
+        private static readonly XNamespace Types = "urn:uuid:c2f41010-65b3-11d1-a29f-00aa00c14882/";
 
         /// <summary>
         /// Each kind's columns: the WebDAV property that holds it and the name users type for it.
@@ -69,7 +71,9 @@ namespace AutoMate.Plugins.Email.Exchange
             var mime = new MemoryStream();
             MimeMapping.ToMime(message).WriteTo(mime);
             String draft = this.FolderUrl("Drafts") + Guid.NewGuid().ToString("N") + ".eml";
-            this.Request("PUT", draft, null, new ByteArrayContent(mime.ToArray()), null);
+            var content = new ByteArrayContent(mime.ToArray());
+            content.Headers.ContentType = new MediaTypeHeaderValue("message/rfc822");
+            this.Request("PUT", draft, null, content, null);
             this.Request("MOVE", draft, null, null, this.Server.MailBoxURL.TrimEnd('/') + "/" + Uri.EscapeDataString("##DavMailSubmissionURI##") + "/");
         }
 
@@ -126,15 +130,23 @@ namespace AutoMate.Plugins.Email.Exchange
         {
             String url = this.FolderUrl(Kinds[type][0]) + Guid.NewGuid().ToString("N") + ".eml";
             values["contentclass"] = Kinds[type][1];
-            this.UpdateObject(url, type, values);
+            this.Patch(url, type, values);
             return url;
         }
 
+        /// <summary>Changes an item that is there (PROPPATCH alone would create a missing one).</summary>
         protected override void UpdateObject(String id, ExchangeObjectType type, Dictionary<String, String> values)
+        {
+            this.Request("PROPFIND", id, "0", null, null);
+            this.Patch(id, type, values);
+        }
+
+        /// <summary>Sets the item's properties, dates typed as dateTime.tz.</summary>
+        private void Patch(String id, ExchangeObjectType type, Dictionary<String, String> values)
         {
             var prop = new XElement(D + "prop");
             foreach (String[] field in Fields[type].Where(f => values.ContainsKey(f[0])))
-                prop.Add(new XElement(Name(field[1]), values[field[0]]));
+                prop.Add(new XElement(Name(field[1]), DateColumns.Contains(field[0]) ? new XAttribute(Types + "dt", "dateTime.tz") : null, values[field[0]]));
             if (values.ContainsKey("contentclass"))
                 prop.Add(new XElement(D + "contentclass", values["contentclass"]));
             var update = new XElement(D + "propertyupdate", new XElement(D + "set", prop));
@@ -161,12 +173,12 @@ namespace AutoMate.Plugins.Email.Exchange
 
         private String FolderUrl(String folder)
         {
-            return this.Server.MailBoxURL.TrimEnd('/') + "/" + Uri.EscapeDataString(String.IsNullOrEmpty(folder) ? "Inbox" : folder) + "/";
+            return this.Server.MailBoxURL.TrimEnd('/') + "/" + String.Join("/", (String.IsNullOrEmpty(folder) ? "Inbox" : folder).Split('/').Select(Uri.EscapeDataString)) + "/";
         }
 
         private byte[] Request(String method, String url, String depth, HttpContent content, String destination)
         {
-            var request = new HttpRequestMessage(new HttpMethod(method), url) { Content = content };
+            var request = new HttpRequestMessage(new HttpMethod(method), new Uri(url)) { Content = content };
             request.Headers.Add("Translate", "f");
             if (depth != null)
                 request.Headers.Add("Depth", depth);

@@ -52,7 +52,7 @@ namespace AutoMate.Plugins.Email.Imap
 
         protected override DateTime Received(String id, MimeMessage message)
         {
-            return this.summaries[id].InternalDate.GetValueOrDefault(message.Date).DateTime;
+            return this.summaries[id].InternalDate.GetValueOrDefault(message.Date).LocalDateTime;
         }
 
         protected override bool IsRead(String id)
@@ -64,7 +64,7 @@ namespace AutoMate.Plugins.Email.Imap
         {
             var uids = ids.Select(UniqueId.Parse).ToList();
             this.folder.AddFlags(uids, MessageFlags.Deleted, true);
-            this.folder.Expunge();
+            this.folder.Expunge(uids);
         }
     }
 }
