@@ -5,6 +5,8 @@ using AutoMate.Plugins.Email.Actions;
 using AutoMate.Plugins.Email.Activities.Email;
 using AutoMate.Plugins.Email.Binders.Email;
 using AutoMate.Plugins.Types;
+using MailKit;
+using MailKit.Search;
 using Xunit;
 
 namespace Tests
@@ -133,6 +135,14 @@ namespace Tests
             this.steps.Send(tag + " keep");
             this.steps.Send(tag + " drop");
             this.steps.Headers(GetEmailProtocol.IMAP, tag, 2);
+            using (var other = new MailKit.Net.Imap.ImapClient())
+            {
+                // Another client marks "keep" deleted without expunging it; the step leaves it be.
+                other.Connect("127.0.0.1", 1143, MailKit.Security.SecureSocketOptions.None);
+                other.Authenticate("alice", "secret");
+                other.Inbox.Open(FolderAccess.ReadWrite);
+                other.Inbox.AddFlags(other.Inbox.Search(SearchQuery.SubjectContains(tag + " keep")), MessageFlags.Deleted, true);
+            }
 
             this.steps.Run<DeleteAllMessagesActivity>(Steps.Server(new DeleteAllMessagesBinder
             {

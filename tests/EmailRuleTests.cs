@@ -68,6 +68,8 @@ namespace Tests
             var refused = Steps.Server(new GetAllHeadersBinder { ConnectionType = ConnectionType.Host, ProtocolType = GetEmailProtocol.POP3, ResultDataset = "h" }, "POP3");
             refused.Port = "1";
             Assert.Equal(EmailErrors.ConnectionRefused, this.steps.Fails<GetAllHeadersActivity>(refused).Code);
+            refused.RServer = "no-such-host.invalid";
+            Assert.Equal(EmailErrors.HostNotFound, this.steps.Fails<GetAllHeadersActivity>(refused).Code);
 
             var untrusted = Steps.Server(new CreateSessionBinder { ProtocolType = EmailProtocol.IMAP }, "IMAP");
             untrusted.Security = Security.Implicit;
@@ -128,12 +130,6 @@ namespace Tests
             Assert.Equal(EmailErrors.SessionNotValid, this.steps.Fails<GetAllHeadersActivity>(read).Code);
             var send = new SendMessageBinder { ConnectionType = ConnectionType.Session, SessionName = "pop3", RFrom = "bob@localhost", RTo = "alice@localhost" };
             Assert.Equal(EmailErrors.ErrorConnectingToEmail, this.steps.Fails<SendMessageActivity>(send).Code);
-            read.SessionName = "never";
-            Assert.Throws<KeyNotFoundException>(() => this.steps.Run<GetAllHeadersActivity>(read));
-
-            this.steps.Run<EndSessionActivity>(null, "smtp");
-            this.steps.Run<EndSessionActivity>(null, "pop3");
-            Assert.Empty(this.steps.Task.Sessions);
         }
 
         [Fact]

@@ -75,17 +75,19 @@ namespace Tests
         [Theory]
         [InlineData(ExchangeProtocol.WebServices)]
         [InlineData(ExchangeProtocol.WebDav)]
-        public void CreateObject_ThenGetObjects_ByStartDate(ExchangeProtocol protocol)
+        public void CreateObject_ThenGetObjects_ByDateAndBody(ExchangeProtocol protocol)
         {
-            this.Create(protocol, SlimExchangeObjectType.Appointment, "Subject=" + this.tag + " early;Location=Room 1;StartDate=2027-01-10T10:00:00;EndDate=2027-01-10T11:00:00");
-            String late = this.Create(protocol, SlimExchangeObjectType.Appointment, "Subject=" + this.tag + " late;Location=Room 2;StartDate=2027-02-01T09:00:00;EndDate=2027-02-01T10:00:00");
+            this.Create(protocol, SlimExchangeObjectType.Appointment, "Subject=" + this.tag + " early;Body=Agenda;Location=Room 1;StartDate=2027-01-10;EndDate=2027-01-11");
+            String late = this.Create(protocol, SlimExchangeObjectType.Appointment, "Subject=" + this.tag + " late;Body=Budget plan;Location=Room 2;StartDate=" +
+                new DateTime(2027, 2, 1, 9, 0, 0).ToString("g") + ";EndDate=2027-02-01T10:00:00");
 
             DataSet found = this.Get(protocol, ExchangeObjectType.Appointment, "StartDate>=2027-01-15");
             Assert.Equal(1, found.Rows.Count);
             Assert.Equal(new[] { "Body", "EndTime", "ID", "Location", "StartTime", "Subject" }, found.Columns);
             Assert.Equal(late, found[0, "ID"]);
-            Assert.Equal("Room 2", found[0, "Location"]);
+            Assert.Equal("Budget plan", found[0, "Body"]);
             Assert.Equal(new DateTime(2027, 2, 1, 9, 0, 0), DateTime.Parse((String)found[0, "StartTime"]));
+            Assert.Equal("Room 1", this.Get(protocol, ExchangeObjectType.Appointment, "Body=agenda")[0, "Location"]);
 
             this.steps.Run<DeleteObjectsActivity>(this.Session(new DeleteObjectsBinder { ExchangeObjectType = ExchangeObjectType.Appointment, Query = this.tag }, protocol));
             Assert.Equal(0, this.Get(protocol, ExchangeObjectType.Appointment, null).Rows.Count);
@@ -112,21 +114,33 @@ namespace Tests
         [Theory]
         [InlineData(ExchangeProtocol.WebServices)]
         [InlineData(ExchangeProtocol.WebDav)]
-        public void MoveSingleObject_AndMoveObjects_LeaveTheFolder(ExchangeProtocol protocol)
+        public void MoveSingleObject_AndMoveObjects_IntoTheUsersOwnFolder(ExchangeProtocol protocol)
         {
-            String first = this.Create(protocol, SlimExchangeObjectType.Task, "Subject=" + this.tag + " one;CommonStart=2027-01-10;CommonEnd=2027-01-12");
-            this.Create(protocol, SlimExchangeObjectType.Task, "Subject=" + this.tag + " two;CommonStart=2027-01-10;CommonEnd=2027-03-01");
+            String folder = protocol == ExchangeProtocol.WebDav ? "Inbox/Projects" : "Projects";
+            var send = new EmailBinders.SendMessageBinder
+            {
+                ConnectionType = ConnectionType.Host, ProtocolType = protocol == ExchangeProtocol.WebDav ? SendEmailProtocol.WebDav : SendEmailProtocol.WebServices,
+                RServer = "127.0.0.1:8080", Username = "alice", Password = "secret", RFrom = "alice@localhost", RTo = "alice@localhost", Subject = this.tag + " one"
+            };
+            this.steps.Run<Email.SendMessageActivity>(send);
+            send.Subject = this.tag + " two";
+            this.steps.Run<Email.SendMessageActivity>(send);
 
-            this.steps.Run<MoveSingleObjectActivity>(this.Session(new MoveSingleObjectBinder { ObjectID = first, Folder = "Deleted Items" }, protocol));
-            Assert.Equal(this.tag + " two", this.Get(protocol, ExchangeObjectType.Task, null)[0, "Subject"]);
-
+            String first = (String)this.Get(protocol, ExchangeObjectType.Email, "Subject=" + this.tag + " one")[0, "ID"];
+            this.steps.Run<MoveSingleObjectActivity>(this.Session(new MoveSingleObjectBinder { ObjectID = first, Folder = folder }, protocol));
             this.steps.Run<MoveObjectsActivity>(this.Session(new MoveObjectsBinder
             {
-                ExchangeObjectType = ExchangeObjectType.Task, ObjectProperties = Properties("CommonEnd<=2027-03-31"), Query = this.tag, Folder = "Deleted Items", ResultDataset = "moved"
+                ExchangeObjectType = ExchangeObjectType.Email, ObjectProperties = Properties("Subject=" + this.tag + " two"), Query = this.tag, Folder = folder, ResultDataset = "moved"
             }, protocol));
-            Assert.Equal(this.tag + " two", this.steps.Dataset("moved")[0, "Subject"]);
-            Assert.Equal("2027-03-01", ((String)this.steps.Dataset("moved")[0, "DueDate"]).Substring(0, 10));
-            Assert.Equal(0, this.Get(protocol, ExchangeObjectType.Task, null).Rows.Count);
+            Assert.Equal(0, this.Get(protocol, ExchangeObjectType.Email, null).Rows.Count);
+
+            this.steps.Run<CreateSessionActivity>(Mailbox(new CreateSessionBinder { CurrentFolder = folder }, protocol), "there");
+            var there = new GetObjectsBinder { ConnectionType = ConnectionType.Session, SessionName = "there", ProtocolType = protocol, ExchangeObjectType = ExchangeObjectType.Email, Query = this.tag, ResultDataset = "there" };
+            this.steps.Run<GetObjectsActivity>(there);
+            DataSet arrived = this.steps.Dataset("there");
+            Assert.Equal(new[] { this.tag + " one", this.tag + " two" }, Enumerable.Range(0, arrived.Rows.Count).Select(i => (String)arrived[i, "Subject"]).OrderBy(s => s));
+            Assert.Contains(this.steps.Dataset("moved")[0, "ID"], Enumerable.Range(0, 2).Select(i => arrived[i, "ID"]));
+            this.steps.Run<DeleteObjectsActivity>(new DeleteObjectsBinder { ConnectionType = ConnectionType.Session, SessionName = "there", ProtocolType = protocol, ExchangeObjectType = ExchangeObjectType.Email, Query = this.tag });
         }
 
         [Theory]
@@ -134,7 +148,7 @@ namespace Tests
         [InlineData(ExchangeProtocol.WebDav)]
         public void DeleteSingleObject_AndDeleteObjects(ExchangeProtocol protocol)
         {
-            String ann = this.Create(protocol, SlimExchangeObjectType.Contact, "GivenName=Ann;Surname=" + this.tag + ";Organization=Acme");
+            String ann = this.Create(protocol, SlimExchangeObjectType.Contact, "GivenName=Ann;Surname=" + this.tag + ";Organization=Other");
             this.Create(protocol, SlimExchangeObjectType.Contact, "GivenName=Ben;Surname=" + this.tag + ";Organization=Acme");
             this.Create(protocol, SlimExchangeObjectType.Contact, "GivenName=Cy;Surname=" + this.tag + ";Organization=Other");
 
@@ -156,7 +170,7 @@ namespace Tests
         [InlineData(ExchangeProtocol.WebDav)]
         public void EmailJobs_OverExchange(ExchangeProtocol protocol)
         {
-            String files = Steps.Folder(), saved = Steps.Folder(), archive = Steps.Folder();
+            String files = Steps.Folder(), saved = Steps.Folder(), archive = Steps.Folder(), fresh = Path.Combine(Steps.Folder(), "new");
             File.WriteAllText(Path.Combine(files, "report.txt"), "figures");
             var server = Mailbox(new CreateSessionBinder(), protocol);
             var send = new EmailBinders.SendMessageBinder
@@ -217,14 +231,18 @@ namespace Tests
             defaults.Password = "secret";
             this.steps.Run<Email.SendMessageActivity>(new EmailBinders.SendMessageBinder
             {
-                ConnectionType = ConnectionType.UseAutoMateDefaults, RFrom = "bob@localhost", RTo = "alice@localhost", Subject = this.tag + " defaults"
+                ConnectionType = ConnectionType.UseAutoMateDefaults, RFrom = "bob@localhost", RTo = "alice@localhost", Subject = this.tag + " defaults",
+                Attach = Path.Combine(files, "report.txt")
             });
             this.steps.Run<GetObjectsActivity>(this.Session(new GetObjectsBinder
             {
-                ExchangeObjectType = ExchangeObjectType.Email, ObjectProperties = Properties("From=bob@localhost"), Query = this.tag, ResultDataset = "emails"
+                ExchangeObjectType = ExchangeObjectType.Email, ObjectProperties = Properties("From=bob@localhost"), Query = this.tag, ResultDataset = "emails",
+                SaveAttachments = true, AttachDestination = fresh
             }, protocol));
             Assert.Equal(this.tag + " defaults", this.steps.Dataset("emails")[0, "Subject"]);
+            Assert.Equal("figures", File.ReadAllText(Path.Combine(fresh, "report.txt")));
             this.steps.Run<DeleteObjectsActivity>(this.Session(new DeleteObjectsBinder { ExchangeObjectType = ExchangeObjectType.Email, Query = this.tag }, protocol));
+            Assert.Equal(0, this.Get(protocol, ExchangeObjectType.Email, null).Rows.Count);
         }
     }
 }

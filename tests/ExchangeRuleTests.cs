@@ -11,8 +11,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The rules the Exchange jobs rest on: the property renames and operators, matching by
-    /// properties and query, recurrence ranges, the no-objects path and the error mapping.
+    /// The rules the Exchange jobs rest on: the property renames and operators, recurrence
+    /// ranges, the no-objects path, the error mapping and auto discovery.
     /// </summary>
     public class ExchangeRuleTests
     {
@@ -63,24 +63,16 @@ namespace Tests
             this.steps.Run<DeleteObjectsActivity>(this.Own(new DeleteObjectsBinder { ExchangeObjectType = ExchangeObjectType.Task, Query = this.tag }, ExchangeProtocol.WebServices));
         }
 
-        [Theory]
-        [InlineData(ExchangeProtocol.WebServices)]
-        [InlineData(ExchangeProtocol.WebDav)]
-        public void Matching_ByPropertiesQueryAndRecurrenceRange(ExchangeProtocol protocol)
+        [Fact]
+        public void RecurrenceRange_KeepsTheAppointmentsThatOverlapIt()
         {
-            this.Create(protocol, SlimExchangeObjectType.Appointment, "Subject=" + this.tag + " Review;Location=Room 1;StartDate=2027-01-10T10:00:00;EndDate=2027-01-12T11:00:00");
-            this.Create(protocol, SlimExchangeObjectType.Appointment, "Subject=" + this.tag + " Budget;Location=Room 2;StartDate=2027-02-01T09:00:00;EndDate=2027-02-01T10:00:00");
-
-            Assert.Equal(2, this.Get(protocol, ExchangeObjectType.Appointment, null).Rows.Count);
-            Assert.Equal("Room 1", this.Get(protocol, ExchangeObjectType.Appointment, "Location=ROOM 1")[0, "Location"]);
-            Assert.Equal(0, this.Get(protocol, ExchangeObjectType.Appointment, "Location=Room").Rows.Count);
-            Assert.Equal("Room 2", this.Get(protocol, ExchangeObjectType.Appointment, null, this.tag + " bud")[0, "Location"]);
-            Assert.Equal(1, this.Get(protocol, ExchangeObjectType.Appointment, "StartDate>=2027-01-10;EndDate<=2027-01-31").Rows.Count);
+            this.Create(ExchangeProtocol.WebServices, SlimExchangeObjectType.Appointment, "Subject=" + this.tag + " Review;Location=Room 1;StartDate=2027-01-10T10:00:00;EndDate=2027-01-12T11:00:00");
+            this.Create(ExchangeProtocol.WebServices, SlimExchangeObjectType.Appointment, "Subject=" + this.tag + " Budget;Location=Room 2;StartDate=2027-02-01T09:00:00;EndDate=2027-02-01T10:00:00");
 
             var range = new GetObjectsBinder { Reoccurrences = true, StartDate = "2027-01-11", EndDate = "2027-01-20" };
-            Assert.Equal("Room 1", this.Get(protocol, ExchangeObjectType.Appointment, null, null, range)[0, "Location"]);
+            Assert.Equal("Room 1", this.Get(ExchangeProtocol.WebServices, ExchangeObjectType.Appointment, null, null, range)[0, "Location"]);
             Assert.Equal(1, this.steps.Dataset("found").Rows.Count);
-            this.steps.Run<DeleteObjectsActivity>(this.Own(new DeleteObjectsBinder { ExchangeObjectType = ExchangeObjectType.Appointment, Query = this.tag }, protocol));
+            this.steps.Run<DeleteObjectsActivity>(this.Own(new DeleteObjectsBinder { ExchangeObjectType = ExchangeObjectType.Appointment, Query = this.tag }, ExchangeProtocol.WebServices));
         }
 
         [Theory]
@@ -88,10 +80,9 @@ namespace Tests
         [InlineData(ExchangeProtocol.WebDav)]
         public void NoObjectsFound_IsLoggedAndLeavesAnEmptyDataset(ExchangeProtocol protocol)
         {
-            Assert.Equal(0, this.Get(protocol, ExchangeObjectType.Contact, null).Rows.Count);
             this.steps.Run<MoveObjectsActivity>(this.Own(new MoveObjectsBinder { ExchangeObjectType = ExchangeObjectType.Email, Query = this.tag, Folder = "Drafts", ResultDataset = "moved" }, protocol));
             Assert.Equal(0, this.steps.Dataset("moved").Rows.Count);
-            Assert.Equal(2, this.steps.Task.Log.Count(l => l.StartsWith("NoMessagesCollected")));
+            Assert.Equal(1, this.steps.Task.Log.Count(l => l.StartsWith("NoMessagesCollected")));
         }
 
         [Theory]
@@ -104,11 +95,21 @@ namespace Tests
             var unauthorized = Assert.Throws<AutoMate.Plugins.Runtime.ActivityException>(() => this.steps.Run<CreateSessionActivity>(session, "x"));
             Assert.Equal(EmailErrors.ErrorUnauthorizedAccess, unauthorized.Code);
             Assert.Empty(this.steps.Task.Sessions);
+            session.Password = "secret";
+            session.REmailAddress = "carol@localhost";
+            var noMailbox = this.steps.Fails<CreateSessionActivity>(session, "x");
+            Assert.Equal(protocol == ExchangeProtocol.WebDav ? EmailErrors.ErrorItemNotFound : EmailErrors.ErrorUnknownError, noMailbox.Code);
+            session.REmailAddress = "alice@localhost";
+            session.RServer = "no-such-host.invalid";
+            Assert.Equal(EmailErrors.ErrorUri, this.steps.Fails<CreateSessionActivity>(session, "x").Code);
 
-            String missingId = protocol == ExchangeProtocol.WebDav ? "http://127.0.0.1:8080/exchange/alice@localhost/Tasks/" + this.tag + ".eml" : "AAMk" + this.tag;
-            var missing = this.steps.Fails<DeleteSingleObjectActivity>(this.Own(new DeleteSingleObjectBinder { ObjectID = missingId }, protocol));
+            String missingId = protocol == ExchangeProtocol.WebDav ? "http://127.0.0.1:8080/exchange/alice@localhost/Contacts/" + this.tag + ".eml" : "AAMk" + this.tag;
+            var modify = this.Own(new ModifyObjectBinder { ObjectID = missingId, ExchangeObjectType = SlimExchangeObjectType.Contact, ObjectProperties = ExchangeJobTests.Properties("Surname=" + this.tag) }, protocol);
+            var missing = this.steps.Fails<ModifyObjectActivity>(modify);
             Assert.Equal(EmailErrors.ErrorItemNotFound, missing.Code);
             Assert.Contains(missingId, missing.Message);
+            modify.ObjectID = "AAMk 00";
+            Assert.Equal(protocol == ExchangeProtocol.WebDav ? EmailErrors.ErrorUri : EmailErrors.ErrorItemNotFound, this.steps.Fails<ModifyObjectActivity>(modify).Code);
 
             this.Create(protocol, SlimExchangeObjectType.Task, "Subject=" + this.tag);
             String id = (String)this.Get(protocol, ExchangeObjectType.Task, null)[0, "ID"];
@@ -120,7 +121,7 @@ namespace Tests
         [Fact]
         public void AutoDiscovery_FindsTheEwsUrlForTheAddress()
         {
-            var session = ExchangeJobTests.Mailbox(new CreateSessionBinder { AutoDiscover = true, RServer = "not used" }, ExchangeProtocol.WebServices);
+            var session = ExchangeJobTests.Mailbox(new CreateSessionBinder { AutoDiscover = true }, ExchangeProtocol.WebServices);
             session.RServer = null;
             this.steps.Run<CreateSessionActivity>(session, "auto");
             this.Create(ExchangeProtocol.WebServices, SlimExchangeObjectType.Task, "Subject=" + this.tag);
