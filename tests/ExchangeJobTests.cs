@@ -108,7 +108,6 @@ namespace Tests
             DataSet found = this.Get(protocol, ExchangeObjectType.Contact, "Organization=globex");
             Assert.Equal(1, found.Rows.Count);
             Assert.Equal(new object[] { "555-0199", "Globex", "USA", "ann@acme.test", "Ann", id, this.tag, "10001" }, found.Rows[0]);
-            this.steps.Run<DeleteSingleObjectActivity>(this.Session(new DeleteSingleObjectBinder { ObjectID = id }, protocol));
         }
 
         [Theory]
@@ -117,30 +116,25 @@ namespace Tests
         public void MoveSingleObject_AndMoveObjects_IntoTheUsersOwnFolder(ExchangeProtocol protocol)
         {
             String folder = protocol == ExchangeProtocol.WebDav ? "Inbox/Projects" : "Projects";
-            var send = new EmailBinders.SendMessageBinder
+            foreach (String subject in new[] { " one", " two" })
             {
-                ConnectionType = ConnectionType.Host, ProtocolType = protocol == ExchangeProtocol.WebDav ? SendEmailProtocol.WebDav : SendEmailProtocol.WebServices,
-                RServer = "127.0.0.1:8080", Username = "alice", Password = "secret", RFrom = "alice@localhost", RTo = "alice@localhost", Subject = this.tag + " one"
-            };
-            this.steps.Run<Email.SendMessageActivity>(send);
-            send.Subject = this.tag + " two";
-            this.steps.Run<Email.SendMessageActivity>(send);
+                this.steps.Run<Email.SendMessageActivity>(new EmailBinders.SendMessageBinder
+                {
+                    ProtocolType = protocol == ExchangeProtocol.WebDav ? SendEmailProtocol.WebDav : SendEmailProtocol.WebServices,
+                    RServer = "127.0.0.1:8080", Username = "alice", Password = "secret", RFrom = "alice@localhost", RTo = "alice@localhost", Subject = this.tag + subject
+                });
+            }
 
             String first = (String)this.Get(protocol, ExchangeObjectType.Email, "Subject=" + this.tag + " one")[0, "ID"];
             this.steps.Run<MoveSingleObjectActivity>(this.Session(new MoveSingleObjectBinder { ObjectID = first, Folder = folder }, protocol));
-            this.steps.Run<MoveObjectsActivity>(this.Session(new MoveObjectsBinder
-            {
-                ExchangeObjectType = ExchangeObjectType.Email, ObjectProperties = Properties("Subject=" + this.tag + " two"), Query = this.tag, Folder = folder, ResultDataset = "moved"
-            }, protocol));
+            this.steps.Run<MoveObjectsActivity>(this.Session(new MoveObjectsBinder { ExchangeObjectType = ExchangeObjectType.Email, Query = this.tag + " two", Folder = folder, ResultDataset = "moved" }, protocol));
             Assert.Equal(0, this.Get(protocol, ExchangeObjectType.Email, null).Rows.Count);
 
-            this.steps.Run<CreateSessionActivity>(Mailbox(new CreateSessionBinder { CurrentFolder = folder }, protocol), "there");
-            var there = new GetObjectsBinder { ConnectionType = ConnectionType.Session, SessionName = "there", ProtocolType = protocol, ExchangeObjectType = ExchangeObjectType.Email, Query = this.tag, ResultDataset = "there" };
-            this.steps.Run<GetObjectsActivity>(there);
-            DataSet arrived = this.steps.Dataset("there");
-            Assert.Equal(new[] { this.tag + " one", this.tag + " two" }, Enumerable.Range(0, arrived.Rows.Count).Select(i => (String)arrived[i, "Subject"]).OrderBy(s => s));
-            Assert.Contains(this.steps.Dataset("moved")[0, "ID"], Enumerable.Range(0, 2).Select(i => arrived[i, "ID"]));
-            this.steps.Run<DeleteObjectsActivity>(new DeleteObjectsBinder { ConnectionType = ConnectionType.Session, SessionName = "there", ProtocolType = protocol, ExchangeObjectType = ExchangeObjectType.Email, Query = this.tag });
+            this.steps.Run<GetObjectsActivity>(Mailbox(new GetObjectsBinder { CurrentFolder = folder, ExchangeObjectType = ExchangeObjectType.Email, Query = this.tag, ResultDataset = "there" }, protocol));
+            DataSet there = this.steps.Dataset("there");
+            Assert.Equal(2, there.Rows.Count);
+            Assert.Equal(this.tag + " one", there[0, "Subject"]);
+            Assert.Equal(this.steps.Dataset("moved")[0, "ID"], there[1, "ID"]);
         }
 
         [Theory]

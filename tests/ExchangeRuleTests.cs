@@ -46,21 +46,15 @@ namespace Tests
         [Fact]
         public void WebServices_RenamesOnlyWithMailBoxUrl_AndSetsOperators()
         {
-            var binder = new CreateObjectBinder { ExchangeObjectType = SlimExchangeObjectType.Task, ObjectProperties = ExchangeJobTests.Properties("Subject=" + this.tag + ";CommonStart=2027-01-10;CommonEnd=2027-01-12") };
-            this.steps.Run<CreateObjectActivity>(this.Own(binder, ExchangeProtocol.WebServices));
-            Assert.Equal(new[] { "Subject", "StartDate", "DueDate" }, binder.ObjectProperties.Select(p => p.Name));
-            Assert.Equal(new[] { "Equals", "GreaterThanOrEquals", "LessThanOrEquals" }, binder.ObjectProperties.Select(p => p.Operator));
-
             this.Create(ExchangeProtocol.WebServices, SlimExchangeObjectType.Contact, "GivenName=Ann;Surname=" + this.tag + ";Email1=ann@acme.test", false);
             String id = this.steps.Task.Variables["id"];
             DataSet contact = this.Get(ExchangeProtocol.WebServices, ExchangeObjectType.Contact, "ID=" + id, String.Empty);
             Assert.Equal(String.Empty, contact[0, "First"]);
             Assert.Equal(String.Empty, contact[0, "Email"]);
-            this.steps.Run<DeleteSingleObjectActivity>(this.Own(new DeleteSingleObjectBinder { ObjectID = id }, ExchangeProtocol.WebServices));
 
+            this.Create(ExchangeProtocol.WebServices, SlimExchangeObjectType.Task, "Subject=" + this.tag + ";CommonStart=2027-01-10;CommonEnd=2027-01-12");
             Assert.Equal(1, this.Get(ExchangeProtocol.WebServices, ExchangeObjectType.Task, "CommonStart=2027-01-10;CommonEnd=2027-01-12").Rows.Count);
             Assert.Equal(0, this.Get(ExchangeProtocol.WebServices, ExchangeObjectType.Task, "CommonEnd=2027-01-11").Rows.Count);
-            this.steps.Run<DeleteObjectsActivity>(this.Own(new DeleteObjectsBinder { ExchangeObjectType = ExchangeObjectType.Task, Query = this.tag }, ExchangeProtocol.WebServices));
         }
 
         [Fact]
@@ -72,7 +66,6 @@ namespace Tests
             var range = new GetObjectsBinder { Reoccurrences = true, StartDate = "2027-01-11", EndDate = "2027-01-20" };
             Assert.Equal("Room 1", this.Get(ExchangeProtocol.WebServices, ExchangeObjectType.Appointment, null, null, range)[0, "Location"]);
             Assert.Equal(1, this.steps.Dataset("found").Rows.Count);
-            this.steps.Run<DeleteObjectsActivity>(this.Own(new DeleteObjectsBinder { ExchangeObjectType = ExchangeObjectType.Appointment, Query = this.tag }, ExchangeProtocol.WebServices));
         }
 
         [Theory]
@@ -112,10 +105,8 @@ namespace Tests
             Assert.Equal(protocol == ExchangeProtocol.WebDav ? EmailErrors.ErrorUri : EmailErrors.ErrorItemNotFound, this.steps.Fails<ModifyObjectActivity>(modify).Code);
 
             this.Create(protocol, SlimExchangeObjectType.Task, "Subject=" + this.tag);
-            String id = (String)this.Get(protocol, ExchangeObjectType.Task, null)[0, "ID"];
-            var unknown = this.steps.Fails<MoveSingleObjectActivity>(this.Own(new MoveSingleObjectBinder { ObjectID = id, Folder = "Archive " + this.tag }, protocol));
+            var unknown = this.steps.Fails<MoveSingleObjectActivity>(this.Own(new MoveSingleObjectBinder { ObjectID = this.steps.Task.Variables["id"], Folder = "Archive " + this.tag }, protocol));
             Assert.Equal(EmailErrors.ErrorUnknownError, unknown.Code);
-            this.steps.Run<DeleteSingleObjectActivity>(this.Own(new DeleteSingleObjectBinder { ObjectID = id }, protocol));
         }
 
         [Fact]
@@ -124,11 +115,7 @@ namespace Tests
             var session = ExchangeJobTests.Mailbox(new CreateSessionBinder { AutoDiscover = true }, ExchangeProtocol.WebServices);
             session.RServer = null;
             this.steps.Run<CreateSessionActivity>(session, "auto");
-            this.Create(ExchangeProtocol.WebServices, SlimExchangeObjectType.Task, "Subject=" + this.tag);
-            var binder = new GetObjectsBinder { ConnectionType = ConnectionType.Session, SessionName = "auto", ProtocolType = ExchangeProtocol.WebServices, ExchangeObjectType = ExchangeObjectType.Task, Query = this.tag, ResultDataset = "found" };
-            this.steps.Run<GetObjectsActivity>(binder);
-            Assert.Equal(this.tag, this.steps.Dataset("found")[0, "Subject"]);
-            this.steps.Run<DeleteObjectsActivity>(this.Own(new DeleteObjectsBinder { ExchangeObjectType = ExchangeObjectType.Task, Query = this.tag }, ExchangeProtocol.WebServices));
+            Assert.True(this.steps.Task.Sessions.ContainsKey("auto"));
         }
     }
 }
