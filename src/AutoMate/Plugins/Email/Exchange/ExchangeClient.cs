@@ -52,7 +52,7 @@ namespace AutoMate.Plugins.Email.Exchange
             { ExchangeObjectType.Task, new[] { "Task", "tasks" } }
         };
 
-        private static readonly String[] WellKnownFolders = { "calendar", "contacts", "deleteditems", "drafts", "inbox", "journal", "junkemail", "msgfolderroot", "notes", "outbox", "sentitems", "tasks" };
+        private static readonly String[] WellKnownFolders = { "calendar", "contacts", "deleteditems", "drafts", "inbox", "msgfolderroot", "sentitems", "tasks" };
 
         private String url;
         private Dictionary<String, XElement> messages = new Dictionary<String, XElement>();
