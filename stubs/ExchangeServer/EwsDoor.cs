@@ -1,7 +1,6 @@
 // Stand-in for an Exchange server: the EWS door, answering the operations the plug-in sends.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -171,7 +170,7 @@ namespace ExchangeServer
         {
             foreach (XElement date in item.Descendants().Where(e => new[] { "Start", "End", "StartDate", "DueDate" }.Contains(e.Name.LocalName)))
             {
-                if (!DateTime.TryParseExact(date.Value, "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
+                if (!MailStore.IsDateTime(date.Value))
                     throw Error("ErrorSchemaValidation", "The request failed schema validation: '" + date.Value + "' is not a valid dateTime.");
             }
         }

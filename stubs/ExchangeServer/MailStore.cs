@@ -1,6 +1,7 @@
 // Stand-in for an Exchange server: the in-memory store that both doors serve.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -36,6 +37,12 @@ namespace ExchangeServer
                 user => FolderNames.ToDictionary(Key, name => new List<StoredItem>()), StringComparer.OrdinalIgnoreCase);
 
         public static readonly object Lock = new object();
+
+        /// <summary>Whether a value is an ISO date and time (xs:dateTime), as dates must be sent.</summary>
+        public static bool IsDateTime(String value)
+        {
+            return DateTime.TryParseExact(value, "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK", CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
+        }
 
         public static String Key(String folder)
         {

@@ -2,7 +2,6 @@
 // folder may be a path ("Inbox/Projects").
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -48,8 +47,8 @@ namespace ExchangeServer
                     return;
                 case "PROPPATCH":
                     var props = XDocument.Load(new MemoryStream(body)).Root.Elements(D + "set").Elements(D + "prop").Elements().ToList();
-                    if (props.Any(p => new[] { "dtstart", "dtend", "commonstart", "commonend" }.Contains(p.Name.LocalName) && ((String)p.Attribute(Types + "dt") != "dateTime.tz" ||
-                        !DateTime.TryParseExact(p.Value, "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))))
+                    if (props.Any(p => new[] { "dtstart", "dtend", "commonstart", "commonend" }.Contains(p.Name.LocalName) &&
+                        ((String)p.Attribute(Types + "dt") != "dateTime.tz" || !MailStore.IsDateTime(p.Value))))
                     {
                         Program.Answer(context, 400, "text/plain", "A date is not typed dateTime.tz");
                         return;

@@ -155,7 +155,7 @@ namespace AutoMate.Plugins.Email.Exchange
         protected override List<Dictionary<String, String>> ListObjects(ExchangeObjectType type)
         {
             var objects = new List<Dictionary<String, String>>();
-            var ids = this.FindItems(Kinds[type][1], "IdOnly").Select(i => new XElement(i.Element(T + "ItemId"))).ToList();
+            var ids = this.FindItems(Kinds[type][1], "IdOnly").Select(i => i.Element(T + "ItemId")).ToList();
             if (ids.Count == 0)
                 return objects;
             var answer = this.Call(new XElement(M + "GetItem",
@@ -242,10 +242,7 @@ namespace AutoMate.Plugins.Email.Exchange
                     new XElement(T + "FieldURI", new XAttribute("FieldURI", "folder:DisplayName")),
                     new XElement(T + "FieldURIOrConstant", new XElement(T + "Constant", new XAttribute("Value", name))))),
                 new XElement(M + "ParentFolderIds", this.Folder("msgfolderroot"))));
-            var folder = answer.Descendants(T + "FolderId").FirstOrDefault();
-            if (folder == null)
-                throw new InvalidOperationException("The folder " + name + " was not found.");
-            return new XElement(folder);
+            return answer.Descendants(T + "FolderId").FirstOrDefault() ?? throw new InvalidOperationException("The folder " + name + " was not found.");
         }
 
         /// <summary>
