@@ -128,6 +128,8 @@ namespace Tests
             String first = (String)this.Get(protocol, ExchangeObjectType.Email, "Subject=" + this.tag + " one")[0, "ID"];
             this.steps.Run<MoveSingleObjectActivity>(this.Session(new MoveSingleObjectBinder { ObjectID = first, Folder = folder }, protocol));
             this.steps.Run<MoveObjectsActivity>(this.Session(new MoveObjectsBinder { ExchangeObjectType = ExchangeObjectType.Email, Query = this.tag + " two", Folder = folder, ResultDataset = "moved" }, protocol));
+            String task = this.Create(protocol, SlimExchangeObjectType.Task, "Subject=" + this.tag + " task");
+            this.steps.Run<MoveSingleObjectActivity>(this.Session(new MoveSingleObjectBinder { ObjectID = task, Folder = folder }, protocol));
             Assert.Equal(0, this.Get(protocol, ExchangeObjectType.Email, null).Rows.Count);
 
             this.steps.Run<GetObjectsActivity>(Mailbox(new GetObjectsBinder { CurrentFolder = folder, ExchangeObjectType = ExchangeObjectType.Email, Query = this.tag, ResultDataset = "there" }, protocol));

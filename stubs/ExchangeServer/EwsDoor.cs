@@ -75,6 +75,9 @@ namespace ExchangeServer
                         content?.Remove();
                         CheckDates(sent);
                         var item = new StoredItem { Xml = sent, Mime = bytes };
+                        String kind = MailStore.Kinds.FirstOrDefault(k => k.Value == sent.Name.LocalName).Key;
+                        if (kind != null)
+                            item.Props["DAV:contentclass"] = kind;
                         item.Name = item.Id + ".eml";
                         sent.AddFirst(new XElement(T + "ItemId", new XAttribute("Id", item.Id)));
                         MailStore.Folder(mailbox, saved == null ? "drafts" : FolderOf(mailbox, saved)).Add(item);
@@ -145,7 +148,7 @@ namespace ExchangeServer
         /// </summary>
         private static XElement Shown(StoredItem item, bool mime)
         {
-            var shown = item.Xml != null ? new XElement(item.Xml) : new XElement(T + "Message",
+            var shown = item.Xml != null ? new XElement(item.Xml) : new XElement(T + Kind(item),
                 new XElement(T + "ItemId", new XAttribute("Id", item.Id)),
                 new XElement(T + "DateTimeReceived", item.Received.ToString("yyyy-MM-ddTHH:mm:ssZ")),
                 new XElement(T + "IsRead", "false"));
@@ -165,6 +168,13 @@ namespace ExchangeServer
             return shown;
         }
 
+        /// <summary>The item's element: as created over EWS, else by its WebDAV content class.</summary>
+        private static String Kind(StoredItem item)
+        {
+            return item.Xml != null ? item.Xml.Name.LocalName :
+                item.Props.TryGetValue("DAV:contentclass", out var kind) && MailStore.Kinds.ContainsKey(kind) ? MailStore.Kinds[kind] : "Message";
+        }
+
         /// <summary>Dates must be xs:dateTime values, as the EWS schema has them.</summary>
         private static void CheckDates(XElement item)
         {
@@ -177,8 +187,7 @@ namespace ExchangeServer
 
         private static XElement IdOnly(StoredItem item)
         {
-            String kind = item.Xml != null ? item.Xml.Name.LocalName : "Message";
-            return new XElement(T + kind, new XElement(T + "ItemId", new XAttribute("Id", item.Id)));
+            return new XElement(T + Kind(item), new XElement(T + "ItemId", new XAttribute("Id", item.Id)));
         }
 
         /// <summary>

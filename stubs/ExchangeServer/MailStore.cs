@@ -32,6 +32,14 @@ namespace ExchangeServer
     {
         public static readonly String[] FolderNames = { "Inbox", "Sent Items", "Deleted Items", "Drafts", "Calendar", "Contacts", "Tasks", "Inbox/Projects" };
 
+        /// <summary>An item's EWS element by the DAV:contentclass WebDAV gives it; any other is a Message.</summary>
+        public static readonly Dictionary<String, String> Kinds = new Dictionary<String, String>
+        {
+            { "urn:content-classes:appointment", "CalendarItem" },
+            { "urn:content-classes:person", "Contact" },
+            { "urn:content-classes:task", "Task" }
+        };
+
         private static readonly Dictionary<String, Dictionary<String, List<StoredItem>>> Mailboxes =
             new[] { "alice", "bob" }.ToDictionary(user => user,
                 user => FolderNames.ToDictionary(Key, name => new List<StoredItem>()), StringComparer.OrdinalIgnoreCase);

@@ -117,7 +117,8 @@ namespace AutoMate.Plugins.Email.Exchange
 
         protected override IList<String> MessageIds()
         {
-            this.messages = this.FindItems(this.Server.CurrentFolder, "AllProperties").ToDictionary(i => i.Element(T + "ItemId").Attribute("Id").Value);
+            this.messages = this.FindItems(this.Server.CurrentFolder, "AllProperties")
+                .Where(i => !Kinds.Values.Any(k => k[0] == i.Name.LocalName)).ToDictionary(i => i.Element(T + "ItemId").Attribute("Id").Value);
             return this.messages.Keys.ToList();
         }
 

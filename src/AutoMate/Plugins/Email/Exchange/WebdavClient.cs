@@ -85,7 +85,8 @@ namespace AutoMate.Plugins.Email.Exchange
 
         protected override IList<String> MessageIds()
         {
-            this.messages = this.List(this.Server.CurrentFolder);
+            this.messages = this.List(this.Server.CurrentFolder)
+                .Where(m => !m.Value.TryGetValue(D + "contentclass", out var kind) || !Kinds.Values.Any(k => k[1] == kind)).ToDictionary(m => m.Key, m => m.Value);
             return this.messages.Keys.ToList();
         }
 
