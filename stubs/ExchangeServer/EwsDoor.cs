@@ -171,8 +171,7 @@ namespace ExchangeServer
         /// <summary>The item's element: as created over EWS, else by its WebDAV content class.</summary>
         private static String Kind(StoredItem item)
         {
-            return item.Xml != null ? item.Xml.Name.LocalName :
-                item.Props.TryGetValue("DAV:contentclass", out var kind) && MailStore.Kinds.ContainsKey(kind) ? MailStore.Kinds[kind] : "Message";
+            return item.Xml != null ? item.Xml.Name.LocalName : MailStore.Kinds.GetValueOrDefault(item.Props.GetValueOrDefault("DAV:contentclass") ?? String.Empty, "Message");
         }
 
         /// <summary>Dates must be xs:dateTime values, as the EWS schema has them.</summary>

@@ -86,7 +86,7 @@ namespace AutoMate.Plugins.Email.Exchange
         protected override IList<String> MessageIds()
         {
             this.messages = this.List(this.Server.CurrentFolder)
-                .Where(m => !m.Value.TryGetValue(D + "contentclass", out var kind) || !Kinds.Values.Any(k => k[1] == kind)).ToDictionary(m => m.Key, m => m.Value);
+                .Where(m => !Kinds.Values.Any(k => k[1] == m.Value.GetValueOrDefault(D + "contentclass"))).ToDictionary(m => m.Key, m => m.Value);
             return this.messages.Keys.ToList();
         }
 
