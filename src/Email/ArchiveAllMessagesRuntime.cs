@@ -73,9 +73,15 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                                     // used only when there is no IMAP/POP server.
                                     if (getEmail != null)
                                     {
-                                        getEmail.Connect();
-                                        msgConstructs = getEmail.ArchiveAllMessages(msgFilter, binder.RemoveMessage, binder.Destination, binder.SaveMode);
-                                        getEmail.Disconnect();
+                                        try
+                                        {
+                                            getEmail.Connect();
+                                            msgConstructs = getEmail.ArchiveAllMessages(msgFilter, binder.RemoveMessage, binder.Destination, binder.SaveMode);
+                                        }
+                                        finally
+                                        {
+                                            getEmail.Disconnect();
+                                        }
                                     }
                                     else
                                     {

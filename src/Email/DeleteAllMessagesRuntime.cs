@@ -47,9 +47,15 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                                     // IMAP/POP server is set.
                                     if (getEmail != null)
                                     {
-                                        getEmail.Connect();
-                                        getEmail.DeleteAllMessages(msgFilter);
-                                        getEmail.Disconnect();
+                                        try
+                                        {
+                                            getEmail.Connect();
+                                            getEmail.DeleteAllMessages(msgFilter);
+                                        }
+                                        finally
+                                        {
+                                            getEmail.Disconnect();
+                                        }
                                     }
                                     else
                                     {

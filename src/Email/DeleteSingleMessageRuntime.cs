@@ -53,11 +53,17 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                                 {
                                     if (getEmail != null)
                                     {
-                                        getEmail.Connect();
-                                        // IMAP/POP receives both the number and the ID and picks
-                                        // one by the mode that set it.
-                                        getEmail.DeleteSingleMessages(messageNumber, messageID);
-                                        getEmail.Disconnect();
+                                        try
+                                        {
+                                            getEmail.Connect();
+                                            // IMAP/POP receives both the number and the ID and
+                                            // picks one by the mode that set it.
+                                            getEmail.DeleteSingleMessages(messageNumber, messageID);
+                                        }
+                                        finally
+                                        {
+                                            getEmail.Disconnect();
+                                        }
                                     }
                                     else
                                     {

@@ -24,8 +24,10 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
 
             Progress = 30;
             // The session is looked up by name; the "as" cast gives null if the stored object is
-            // not an email session.
+            // not an email session, and the step stops with a session error.
             var emailConstruct = Action.Sessions[args.SessionName] as EmailServerConstruct;
+            if (emailConstruct == null)
+                throw new ActivityException(EmailErrors.SessionNotValid, R.ErrorSessionNotValid);
 
             // Only the SMTP and IMAP/POP servers are disconnected here.
             if (emailConstruct.SmtpServer != null) emailConstruct.SmtpServer.Disconnect();

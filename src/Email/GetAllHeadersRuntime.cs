@@ -58,11 +58,17 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                                     // IMAP/POP takes priority over Exchange.
                                     if (getEmail != null)
                                     {
-                                        getEmail.Connect();
-                                        // RemoveMessage is passed through, so fetching can also
-                                        // remove messages from the server.
-                                        msgConstructs = getEmail.GetAllHeaders(binder.RemoveMessage, msgFilter);
-                                        getEmail.Disconnect();
+                                        try
+                                        {
+                                            getEmail.Connect();
+                                            // RemoveMessage is passed through, so fetching can also
+                                            // remove messages from the server.
+                                            msgConstructs = getEmail.GetAllHeaders(binder.RemoveMessage, msgFilter);
+                                        }
+                                        finally
+                                        {
+                                            getEmail.Disconnect();
+                                        }
                                     }
                                     else
                                     {

@@ -79,11 +79,17 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                                     // no IMAP/POP server.
                                     if (getEmail != null)
                                     {
-                                        getEmail.Connect();
-                                        // RemoveMessage is passed through, so fetching can also
-                                        // remove messages from the server.
-                                        msgConstructs = getEmail.GetAllMessages(msgFilter, binder.RemoveMessage, attachOptions);
-                                        getEmail.Disconnect();
+                                        try
+                                        {
+                                            getEmail.Connect();
+                                            // RemoveMessage is passed through, so fetching can also
+                                            // remove messages from the server.
+                                            msgConstructs = getEmail.GetAllMessages(msgFilter, binder.RemoveMessage, attachOptions);
+                                        }
+                                        finally
+                                        {
+                                            getEmail.Disconnect();
+                                        }
                                     }
                                     else
                                     {

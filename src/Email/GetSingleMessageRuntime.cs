@@ -76,10 +76,15 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                     {
                         if (getEmail != null)
                         {
-                            getEmail.Connect();
-                            // If GetSingleMessages throws, Disconnect is skipped.
-                            msg = getEmail.GetSingleMessages(messageNumber, messageID, binder.RemoveMessage, attachOptions);
-                            getEmail.Disconnect();
+                            try
+                            {
+                                getEmail.Connect();
+                                msg = getEmail.GetSingleMessages(messageNumber, messageID, binder.RemoveMessage, attachOptions);
+                            }
+                            finally
+                            {
+                                getEmail.Disconnect();
+                            }
                         }
                         else
                         {

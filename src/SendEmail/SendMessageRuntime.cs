@@ -47,11 +47,15 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.SendEmail
                 {
                     if (sendEmail != null)
                     {
-                        sendEmail.Connect();
-                        sendEmail.SendEmail(msgConstruct);
-                        // Disconnect runs only after a successful send; an exception from
-                        // SendEmail leaves the SMTP connection open.
-                        sendEmail.Disconnect();
+                        try
+                        {
+                            sendEmail.Connect();
+                            sendEmail.SendEmail(msgConstruct);
+                        }
+                        finally
+                        {
+                            sendEmail.Disconnect();
+                        }
                     }
                     else
                     {
