@@ -9,7 +9,6 @@ using AutoMate.Plugins.Email.Constructs;
 using AutoMate.Plugins.Email.Activities.Exchange;
 using AutoMate.Plugins.Email.Core;
 using AutoMate.Resources.Plugins.Email;
-using AutoMate.Utilities.v10;
 
 namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
 {
@@ -55,14 +54,14 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                     {
                         // Names match case-insensitively, so "startdate" is also renamed to
                         // StartTime.
-                        if (property.Name.Equals("StartDate", StringUtilities.OrdinalIgnoreCase))
+                        if (property.Name.Equals("StartDate", StringComparison.OrdinalIgnoreCase))
                         {
                             // The start field gets GreaterThanOrEquals and the end field
                             // LessThanOrEquals, overriding any operator the field already carried.
                             property.Name = "StartTime";
                             property.Operator = Operator.GreaterThanOrEquals.ToString();
                         }
-                        else if (property.Name.Equals("EndDate", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("EndDate", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "EndTime";
                             property.Operator = Operator.LessThanOrEquals.ToString();
@@ -72,12 +71,12 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                     {
                         // For tasks, CommonStart and CommonEnd become StartDate and DueDate with
                         // the same start and end operators.
-                        if (property.Name.Equals("CommonStart", StringUtilities.OrdinalIgnoreCase))
+                        if (property.Name.Equals("CommonStart", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "StartDate";
                             property.Operator = Operator.GreaterThanOrEquals.ToString();
                         }
-                        else if (property.Name.Equals("CommonEnd", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("CommonEnd", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "DueDate";
                             property.Operator = Operator.LessThanOrEquals.ToString();
@@ -87,31 +86,31 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                     {
                         // Contact renames change only the name; the operator stays Equals or as
                         // set.
-                        if (property.Name.Equals("GivenName", StringUtilities.OrdinalIgnoreCase))
+                        if (property.Name.Equals("GivenName", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "First";
                         }
-                        else if (property.Name.Equals("Surname", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Surname", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "Last";
                         }
-                        else if (property.Name.Equals("Organization", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Organization", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "Company";
                         }
-                        else if (property.Name.Equals("PostalCode", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("PostalCode", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "ZIPOrPostalCode";
                         }
-                        else if (property.Name.Equals("Country", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Country", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "CountryOrRegion";
                         }
-                        else if (property.Name.Equals("TelephoneNumber", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("TelephoneNumber", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "BusinessPhone";
                         }
-                        else if (property.Name.Equals("Email1", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Email1", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "Email";
                         }

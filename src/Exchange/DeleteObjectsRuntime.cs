@@ -7,7 +7,6 @@ using AutoMate.Plugins.Email.Data;
 using AutoMate.Plugins.Runtime;
 using AutoMate.Plugins.Runtime.ThreadExecution;
 using AutoMate.Resources.Plugins.Email;
-using AutoMate.Utilities.v10;
 using System;
 
 namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
@@ -53,12 +52,12 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                     {
                         // StartDate becomes a lower bound, e.g. StartDate 2/1 matches appointments
                         // starting on or after 2/1; any operator the user chose is overwritten.
-                        if (property.Name.Equals("StartDate", StringUtilities.OrdinalIgnoreCase))
+                        if (property.Name.Equals("StartDate", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "StartTime";
                             property.Operator = Actions.Operator.GreaterThanOrEquals.ToString();
                         }
-                        else if (property.Name.Equals("EndDate", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("EndDate", StringComparison.OrdinalIgnoreCase))
                         {
                             // EndDate becomes an upper bound on EndTime, overriding the user's
                             // operator.
@@ -70,12 +69,12 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                     {
                         // CommonStart and CommonEnd are mapped to the task's StartDate and
                         // DueDate, again as a lower and an upper bound.
-                        if (property.Name.Equals("CommonStart", StringUtilities.OrdinalIgnoreCase))
+                        if (property.Name.Equals("CommonStart", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "StartDate";
                             property.Operator = Actions.Operator.GreaterThanOrEquals.ToString();
                         }
-                        else if (property.Name.Equals("CommonEnd", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("CommonEnd", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "DueDate";
                             property.Operator = Actions.Operator.LessThanOrEquals.ToString();
@@ -85,31 +84,31 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                     {
                         // Contact fields are only renamed and keep their operator. Matching
                         // ignores case, and names without a mapping are sent as typed.
-                        if (property.Name.Equals("GivenName", StringUtilities.OrdinalIgnoreCase))
+                        if (property.Name.Equals("GivenName", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "First";
                         }
-                        else if (property.Name.Equals("Surname", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Surname", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "Last";
                         }
-                        else if (property.Name.Equals("Organization", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Organization", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "Company";
                         }
-                        else if (property.Name.Equals("PostalCode", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("PostalCode", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "ZIPOrPostalCode";
                         }
-                        else if (property.Name.Equals("Country", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Country", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "CountryOrRegion";
                         }
-                        else if (property.Name.Equals("TelephoneNumber", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("TelephoneNumber", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "BusinessPhone";
                         }
-                        else if (property.Name.Equals("Email1", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Email1", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "Email";
                         }

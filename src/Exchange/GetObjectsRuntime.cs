@@ -10,7 +10,6 @@ using AutoMate.Plugins.Runtime;
 using AutoMate.Plugins.Runtime.ThreadExecution;
 using AutoMate.Plugins.Types;
 using AutoMate.Resources.Plugins.Email;
-using AutoMate.Utilities.v10;
 using DataSet=AutoMate.Plugins.Types.DataSet;
 using Property=AutoMate.Plugins.Email.Data.Property;
 
@@ -54,12 +53,12 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                     {
                         // StartDate becomes StartTime with greater-or-equal, and EndDate becomes
                         // EndTime with less-or-equal, replacing any chosen operator.
-                        if (property.Name.Equals("StartDate", StringUtilities.OrdinalIgnoreCase))
+                        if (property.Name.Equals("StartDate", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "StartTime";
                             property.Operator = Actions.Operator.GreaterThanOrEquals.ToString();
                         }
-                        else if (property.Name.Equals("EndDate", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("EndDate", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "EndTime";
                             property.Operator = Actions.Operator.LessThanOrEquals.ToString();
@@ -69,12 +68,12 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                     {
                         // Task CommonStart and CommonEnd map to StartDate and DueDate as lower and
                         // upper bounds.
-                        if (property.Name.Equals("CommonStart", StringUtilities.OrdinalIgnoreCase))
+                        if (property.Name.Equals("CommonStart", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "StartDate";
                             property.Operator = Actions.Operator.GreaterThanOrEquals.ToString();
                         }
-                        else if (property.Name.Equals("CommonEnd", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("CommonEnd", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "DueDate";
                             property.Operator = Actions.Operator.LessThanOrEquals.ToString();
@@ -84,31 +83,31 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                     {
                         // Contact names are renamed only, matching case-insensitively; unknown
                         // names pass through.
-                        if (property.Name.Equals("GivenName", StringUtilities.OrdinalIgnoreCase))
+                        if (property.Name.Equals("GivenName", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "First";
                         }
-                        else if (property.Name.Equals("Surname", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Surname", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "Last";
                         }
-                        else if (property.Name.Equals("Organization", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Organization", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "Company";
                         }
-                        else if (property.Name.Equals("PostalCode", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("PostalCode", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "ZIPOrPostalCode";
                         }
-                        else if (property.Name.Equals("Country", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Country", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "CountryOrRegion";
                         }
-                        else if (property.Name.Equals("TelephoneNumber", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("TelephoneNumber", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "BusinessPhone";
                         }
-                        else if (property.Name.Equals("Email1", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Email1", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "Email";
                         }

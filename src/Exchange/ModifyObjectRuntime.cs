@@ -7,7 +7,6 @@ using AutoMate.Plugins.Email.Data;
 using AutoMate.Plugins.Runtime;
 using AutoMate.Plugins.Runtime.ThreadExecution;
 using AutoMate.Resources.Plugins.Email;
-using AutoMate.Utilities.v10;
 using System;
 
 namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
@@ -50,12 +49,12 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                     {
                         // StartDate and EndDate map to StartTime and EndTime; the operators are
                         // overwritten as in the searches.
-                        if (property.Name.Equals("StartDate", StringUtilities.OrdinalIgnoreCase))
+                        if (property.Name.Equals("StartDate", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "StartTime";
                             property.Operator = Actions.Operator.GreaterThanOrEquals.ToString();
                         }
-                        else if (property.Name.Equals("EndDate", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("EndDate", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "EndTime";
                             property.Operator = Actions.Operator.LessThanOrEquals.ToString();
@@ -64,12 +63,12 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                     else if (binder.ExchangeObjectType == SlimExchangeObjectType.Task)
                     {
                         // Task CommonStart and CommonEnd map to StartDate and DueDate.
-                        if (property.Name.Equals("CommonStart", StringUtilities.OrdinalIgnoreCase))
+                        if (property.Name.Equals("CommonStart", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "StartDate";
                             property.Operator = Actions.Operator.GreaterThanOrEquals.ToString();
                         }
-                        else if (property.Name.Equals("CommonEnd", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("CommonEnd", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "DueDate";
                             property.Operator = Actions.Operator.LessThanOrEquals.ToString();
@@ -79,31 +78,31 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                     {
                         // Contact names are renamed by case-insensitive match; others pass
                         // through.
-                        if (property.Name.Equals("GivenName", StringUtilities.OrdinalIgnoreCase))
+                        if (property.Name.Equals("GivenName", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "First";
                         }
-                        else if (property.Name.Equals("Surname", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Surname", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "Last";
                         }
-                        else if (property.Name.Equals("Organization", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Organization", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "Company";
                         }
-                        else if (property.Name.Equals("PostalCode", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("PostalCode", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "ZIPOrPostalCode";
                         }
-                        else if (property.Name.Equals("Country", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Country", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "CountryOrRegion";
                         }
-                        else if (property.Name.Equals("TelephoneNumber", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("TelephoneNumber", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "BusinessPhone";
                         }
-                        else if (property.Name.Equals("Email1", StringUtilities.OrdinalIgnoreCase))
+                        else if (property.Name.Equals("Email1", StringComparison.OrdinalIgnoreCase))
                         {
                             property.Name = "Email";
                         }

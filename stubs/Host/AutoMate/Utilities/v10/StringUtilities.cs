@@ -8,8 +8,6 @@ namespace AutoMate.Utilities.v10
     /// </summary>
     public static class StringUtilities
     {
-        public const StringComparison OrdinalIgnoreCase = StringComparison.OrdinalIgnoreCase;
-
         /// <summary>
         /// Parses an enum value by name, ignoring case; text that names no value gives the fallback.
         /// </summary>
