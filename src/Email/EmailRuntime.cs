@@ -115,7 +115,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                     constructs.From = binder.REmailAddress;
                     exchange_server.MailBoxURL = String.Format(
                         "{0}://{1}/exchange/{2}",
-                        ((HTTPProtocol)binder.HttpProtocol).ToString().ToLower(),
+                        binder.HttpProtocol.ToString().ToLower(),
                         binder.RServer,
                         binder.REmailAddress);
                     exchange_server.UserName = binder.Username;
@@ -145,7 +145,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                     {
                         exchange_server.ExternalEWSUrl = String.Format(
                             "{0}://{1}/EWS/Exchange.asmx",
-                            ((HTTPProtocol)binder.HttpProtocol).ToString().ToLower(),
+                            binder.HttpProtocol.ToString().ToLower(),
                             binder.RServer);
                     }
                     exchange_server.UserName = binder.Username;
@@ -343,7 +343,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                     constructs.From = binder.RFrom;
                     exchange_server.MailBoxURL = String.Format(
                         "{0}://{1}/exchange/{2}",
-                        ((HTTPProtocol)binder.HttpProtocol).ToString().ToLower(),
+                        binder.HttpProtocol.ToString().ToLower(),
                         binder.RServer,
                         binder.RFrom);
                     exchange_server.UserName = binder.Username;
@@ -370,7 +370,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                     {
                         exchange_server.ExternalEWSUrl = String.Format(
                             "{0}://{1}/EWS/Exchange.asmx",
-                            ((HTTPProtocol)binder.HttpProtocol).ToString().ToLower(),
+                            binder.HttpProtocol.ToString().ToLower(),
                             binder.RServer);
                     }
                     exchange_server.UserName = binder.Username;
@@ -470,7 +470,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                     constructs.From = binder.REmailAddress;
                     exchange_server.MailBoxURL = String.Format(
                         "{0}://{1}/exchange/{2}",
-                        ((HTTPProtocol)binder.HttpProtocol).ToString().ToLower(),
+                        binder.HttpProtocol.ToString().ToLower(),
                         binder.RServer,
                         binder.REmailAddress);
                     exchange_server.UserName = binder.Username;
@@ -499,7 +499,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                     {
                         exchange_server.ExternalEWSUrl = String.Format(
                            "{0}://{1}/EWS/Exchange.asmx",
-                           ((HTTPProtocol)binder.HttpProtocol).ToString().ToLower(),
+                           binder.HttpProtocol.ToString().ToLower(),
                            binder.RServer);
                     }
                     exchange_server.UserName = binder.Username;

@@ -22,8 +22,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
         {
             DeleteObjectsBinder binder = (DeleteObjectsBinder)args.Binder;
 
-            // Cast to object so the enum goes to Log as one format argument.
-            Log(R.ActivityRunningExchangeDeleteObjects, (object)binder.ExchangeObjectType);
+            Log(R.ActivityRunningExchangeDeleteObjects, binder.ExchangeObjectType);
 
             var exchangeConstruct = this.GetExchangeConstruct(binder);
 

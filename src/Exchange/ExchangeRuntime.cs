@@ -80,7 +80,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                 exchangeServer.CurrentFolder = binder.CurrentFolder;
                 exchangeServer.Timeout = binder.Timeout;
 
-                result.ExchangeServer = (IExchange)new WebdavClient(exchangeServer);
+                result.ExchangeServer = new WebdavClient(exchangeServer);
             }
             else
             {
@@ -106,7 +106,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                 exchangeServer.CurrentFolder = binder.CurrentFolder;
                 exchangeServer.Timeout = binder.Timeout;
 
-                result.ExchangeServer = (IExchange)new ExchangeClient(exchangeServer);
+                result.ExchangeServer = new ExchangeClient(exchangeServer);
             }
 
             return result;
@@ -154,7 +154,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                 exchangeServer.CurrentFolder = binder.CurrentFolder;
                 exchangeServer.Timeout = binder.Timeout;
 
-                result.ExchangeServer = (IExchange)new WebdavClient(exchangeServer);
+                result.ExchangeServer = new WebdavClient(exchangeServer);
             }
             else
             {
@@ -180,7 +180,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                 exchangeServer.CurrentFolder = binder.CurrentFolder;
                 exchangeServer.Timeout = binder.Timeout;
 
-                result.ExchangeServer = (IExchange)new ExchangeClient(exchangeServer);
+                result.ExchangeServer = new ExchangeClient(exchangeServer);
             }
 
             return result;
@@ -308,9 +308,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
 
             for (int i = 0; i < propertyArray.Length; i++)
             {
-                PropertyInfo property = propertyArray[i];
-
-                names.Add(property.Name);
+                names.Add(propertyArray[i].Name);
             }
             names.Sort();
         }

@@ -26,7 +26,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
         {
             var binder = (GetObjectsBinder) args.Binder;
 
-            Log(R.ActivityRunningExchangeGetObjects, (object) binder.ExchangeObjectType);
+            Log(R.ActivityRunningExchangeGetObjects, binder.ExchangeObjectType);
 
             var exchangeConstruct = this.GetExchangeConstruct(binder);
 

@@ -26,7 +26,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
         {
             MoveObjectsBinder binder = (MoveObjectsBinder)args.Binder;
 
-            Log(R.ActivityRunningExchangeMoveObjects, (object)binder.ExchangeObjectType);
+            Log(R.ActivityRunningExchangeMoveObjects, binder.ExchangeObjectType);
 
             var exchangeConstruct = this.GetExchangeConstruct(binder);
 
