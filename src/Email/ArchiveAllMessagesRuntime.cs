@@ -114,22 +114,22 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                 EmailException(ex);
             }
 
-            foreach (MessageDataset messsageConstruct in msgConstructs)
+            foreach (MessageDataset messageConstruct in msgConstructs)
             {
                 // Values follow the column order declared above, starting with the saved file.
-                dataSet.Rows.Add(dataSet.CreateRow(messsageConstruct.File,
-                                               messsageConstruct.Headers,
-                                               messsageConstruct.MessageID,
-                                               messsageConstruct.ReplyAddress,
-                                               messsageConstruct.FromAddress,
-                                               messsageConstruct.ToAddress,
-                                               messsageConstruct.CcAddress,
-                                               messsageConstruct.Subject,
-                                               messsageConstruct.Body,
-                                               messsageConstruct.BodyHtml,
-                                               messsageConstruct.Attachments,
-                                               messsageConstruct.DateReceived,
-                                               messsageConstruct.Address));
+                dataSet.Rows.Add(dataSet.CreateRow(messageConstruct.File,
+                                               messageConstruct.Headers,
+                                               messageConstruct.MessageID,
+                                               messageConstruct.ReplyAddress,
+                                               messageConstruct.FromAddress,
+                                               messageConstruct.ToAddress,
+                                               messageConstruct.CcAddress,
+                                               messageConstruct.Subject,
+                                               messageConstruct.Body,
+                                               messageConstruct.BodyHtml,
+                                               messageConstruct.Attachments,
+                                               messageConstruct.DateReceived,
+                                               messageConstruct.Address));
             }
 
             // Progress is raised before and after publishing the table, so 85 means the rows are

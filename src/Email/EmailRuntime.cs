@@ -26,30 +26,30 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
         protected EmailServerConstruct BuildEmailServerConstruct(CreateSessionBinder binder)
         {
             var constructs = new EmailServerConstruct();
-            var poxyConstructs = new ProxyConstruct();
+            var proxyConstruct = new ProxyConstruct();
 
-            poxyConstructs.Type = binder.ProxyType;
+            proxyConstruct.Type = binder.ProxyType;
 
-            if (poxyConstructs.Type == ProxyType.Default)
+            if (proxyConstruct.Type == ProxyType.Default)
             {
-                poxyConstructs.Server = DefaultSettings.Proxy.Hostname;
-                poxyConstructs.Port = DefaultSettings.Proxy.Port;
-                poxyConstructs.Username = DefaultSettings.Proxy.Username;
-                poxyConstructs.Password = DefaultSettings.Proxy.Password;
+                proxyConstruct.Server = DefaultSettings.Proxy.Hostname;
+                proxyConstruct.Port = DefaultSettings.Proxy.Port;
+                proxyConstruct.Username = DefaultSettings.Proxy.Username;
+                proxyConstruct.Password = DefaultSettings.Proxy.Password;
                 // The proxy type is replaced by the system default type, parsed from its
                 // lowercased name. A name that does not parse gives ProxyType.None, so no proxy is
                 // used.
-                poxyConstructs.Type = DefaultSettings.Proxy.Type.ToString().ToLower().StringToEnum<ProxyType>(ProxyType.None);
+                proxyConstruct.Type = DefaultSettings.Proxy.Type.ToString().ToLower().StringToEnum<ProxyType>(ProxyType.None);
             }
-            else if (poxyConstructs.Type != ProxyType.None)
+            else if (proxyConstruct.Type != ProxyType.None)
             {
-                poxyConstructs.Server = binder.ProxyServer;
-                poxyConstructs.Port = Convert.ToInt32(binder.ProxyPort);
-                poxyConstructs.Username = binder.ProxyUsername;
+                proxyConstruct.Server = binder.ProxyServer;
+                proxyConstruct.Port = Convert.ToInt32(binder.ProxyPort);
+                proxyConstruct.Username = binder.ProxyUsername;
                 // The stored proxy password is decrypted only when it is present. An empty one
                 // leaves Password unset rather than decrypting an empty string.
                 if (!string.IsNullOrEmpty(binder.ProxyPassword))
-                    poxyConstructs.Password = Decrypt(binder.ProxyPassword);
+                    proxyConstruct.Password = Decrypt(binder.ProxyPassword);
             }
 
             if (binder.ProtocolType == EmailProtocol.SMTP ||
@@ -94,7 +94,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                         server.CertificatePassphrase = Decrypt(binder.Passphrase);
                 }
 
-                server.Proxy = poxyConstructs;
+                server.Proxy = proxyConstruct;
                 server.CurrentFolder = binder.CurrentFolder;
                 server.Timeout = binder.Timeout;
 
@@ -125,7 +125,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
 
                     exchange_server.DomainName = binder.DomainName;
                     exchange_server.AuthenticationType = binder.WebDavAuthentication.ToString().ToLower();
-                    exchange_server.Proxy = poxyConstructs;
+                    exchange_server.Proxy = proxyConstruct;
                     exchange_server.CurrentFolder = binder.CurrentFolder;
                     exchange_server.Timeout = binder.Timeout;
                     constructs.ExchangeServer = new WebdavClient(exchange_server);
@@ -156,7 +156,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                     exchange_server.DomainName = binder.DomainName;
                     exchange_server.AuthenticationType = binder.AuthType;
                     exchange_server.IgnoreServerCertificate = binder.IgnoreCertificate;
-                    exchange_server.Proxy = poxyConstructs;
+                    exchange_server.Proxy = proxyConstruct;
                     exchange_server.CurrentFolder = binder.CurrentFolder;
                     exchange_server.Timeout = binder.Timeout;
 
@@ -175,26 +175,26 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
         protected EmailServerConstruct BuildEmailServerConstruct(SendMessageBinder binder)
         {
             var constructs = new EmailServerConstruct();
-            var poxyConstructs = new ProxyConstruct();
+            var proxyConstruct = new ProxyConstruct();
 
-            poxyConstructs.Type = binder.ProxyType;
+            proxyConstruct.Type = binder.ProxyType;
 
-            if (poxyConstructs.Type == ProxyType.Default)
+            if (proxyConstruct.Type == ProxyType.Default)
             {
-                poxyConstructs.Server = DefaultSettings.Proxy.Hostname;
-                poxyConstructs.Port = DefaultSettings.Proxy.Port;
-                poxyConstructs.Username = DefaultSettings.Proxy.Username;
-                poxyConstructs.Password = DefaultSettings.Proxy.Password;
-                poxyConstructs.Type = DefaultSettings.Proxy.Type.ToString().ToLower().StringToEnum<ProxyType>(ProxyType.None);
+                proxyConstruct.Server = DefaultSettings.Proxy.Hostname;
+                proxyConstruct.Port = DefaultSettings.Proxy.Port;
+                proxyConstruct.Username = DefaultSettings.Proxy.Username;
+                proxyConstruct.Password = DefaultSettings.Proxy.Password;
+                proxyConstruct.Type = DefaultSettings.Proxy.Type.ToString().ToLower().StringToEnum<ProxyType>(ProxyType.None);
             }
-            else if (poxyConstructs.Type != ProxyType.None)
+            else if (proxyConstruct.Type != ProxyType.None)
             {
-                poxyConstructs.Server = binder.ProxyServer;
-                poxyConstructs.Port = Convert.ToInt32(binder.ProxyPort);
-                poxyConstructs.Username = binder.ProxyUsername;
+                proxyConstruct.Server = binder.ProxyServer;
+                proxyConstruct.Port = Convert.ToInt32(binder.ProxyPort);
+                proxyConstruct.Username = binder.ProxyUsername;
 
                 if (!string.IsNullOrEmpty(binder.ProxyPassword))
-                    poxyConstructs.Password = Decrypt(binder.ProxyPassword);
+                    proxyConstruct.Password = Decrypt(binder.ProxyPassword);
             }
 
             // The system mail defaults are used only here. Their passwords and passphrase are used
@@ -247,7 +247,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                         server.CertificatePassphrase = DefaultSettings.Mail.CertificatePassphrase;
                     }
 
-                    server.Proxy = poxyConstructs;
+                    server.Proxy = proxyConstruct;
                     constructs.SmtpServer = new SmtpClient(server);
                 }
                 else if (DefaultSettings.Mail.Protocol == MailProtocol.WebDav)
@@ -264,7 +264,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                     exchange_server.Password = DefaultSettings.Mail.Password;
                     exchange_server.DomainName = DefaultSettings.Mail.Domain;
                     exchange_server.AuthenticationType = DefaultSettings.Mail.AuthenticationType;
-                    exchange_server.Proxy = poxyConstructs;
+                    exchange_server.Proxy = proxyConstruct;
                     constructs.ExchangeServer = new WebdavClient(exchange_server);
                 }
                 else
@@ -292,7 +292,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                     exchange_server.DomainName = DefaultSettings.Mail.Domain;
                     exchange_server.AuthenticationType = DefaultSettings.Mail.AuthenticationType;
                     exchange_server.IgnoreServerCertificate = DefaultSettings.Mail.IgnoreServerCertificate;
-                    exchange_server.Proxy = poxyConstructs;
+                    exchange_server.Proxy = proxyConstruct;
                     constructs.ExchangeServer = new ExchangeClient(exchange_server);
                 }
             }
@@ -331,7 +331,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                             server.CertificatePassphrase = Decrypt(binder.Passphrase);
                     }
 
-                    server.Proxy = poxyConstructs;
+                    server.Proxy = proxyConstruct;
                     constructs.SmtpServer = new SmtpClient(server);
                 }
                 else if (binder.ProtocolType == SendEmailProtocol.WebDav)
@@ -353,7 +353,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
 
                     exchange_server.DomainName = binder.DomainName;
                     exchange_server.AuthenticationType = binder.WebDavAuthentication.ToString().ToLower();
-                    exchange_server.Proxy = poxyConstructs;
+                    exchange_server.Proxy = proxyConstruct;
                     constructs.ExchangeServer = new WebdavClient(exchange_server);
                 }
                 else
@@ -381,7 +381,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                     exchange_server.DomainName = binder.DomainName;
                     exchange_server.AuthenticationType = binder.AuthType;
                     exchange_server.IgnoreServerCertificate = binder.IgnoreCertificate;
-                    exchange_server.Proxy = poxyConstructs;
+                    exchange_server.Proxy = proxyConstruct;
                     constructs.ExchangeServer = new ExchangeClient(exchange_server);
                 }
             }
@@ -396,25 +396,25 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
         protected EmailServerConstruct BuildEmailServerConstruct(EmailServerBinder binder)
         {
             var constructs = new EmailServerConstruct();
-            var poxyConstructs = new ProxyConstruct();
+            var proxyConstruct = new ProxyConstruct();
 
-            poxyConstructs.Type = binder.ProxyType;
+            proxyConstruct.Type = binder.ProxyType;
 
-            if (poxyConstructs.Type == ProxyType.Default)
+            if (proxyConstruct.Type == ProxyType.Default)
             {
-                poxyConstructs.Server = DefaultSettings.Proxy.Hostname;
-                poxyConstructs.Port = DefaultSettings.Proxy.Port;
-                poxyConstructs.Username = DefaultSettings.Proxy.Username;
-                poxyConstructs.Password = DefaultSettings.Proxy.Password;
-                poxyConstructs.Type = DefaultSettings.Proxy.Type.ToString().ToLower().StringToEnum<ProxyType>(ProxyType.None);
+                proxyConstruct.Server = DefaultSettings.Proxy.Hostname;
+                proxyConstruct.Port = DefaultSettings.Proxy.Port;
+                proxyConstruct.Username = DefaultSettings.Proxy.Username;
+                proxyConstruct.Password = DefaultSettings.Proxy.Password;
+                proxyConstruct.Type = DefaultSettings.Proxy.Type.ToString().ToLower().StringToEnum<ProxyType>(ProxyType.None);
             }
-            else if (poxyConstructs.Type != ProxyType.None)
+            else if (proxyConstruct.Type != ProxyType.None)
             {
-                poxyConstructs.Server = binder.ProxyServer;
-                poxyConstructs.Port = Convert.ToInt32(binder.ProxyPort);
-                poxyConstructs.Username = binder.ProxyUsername;
+                proxyConstruct.Server = binder.ProxyServer;
+                proxyConstruct.Port = Convert.ToInt32(binder.ProxyPort);
+                proxyConstruct.Username = binder.ProxyUsername;
                 if (!string.IsNullOrEmpty(binder.ProxyPassword))
-                    poxyConstructs.Password = Decrypt(binder.ProxyPassword);
+                    proxyConstruct.Password = Decrypt(binder.ProxyPassword);
             }
 
             // Any protocol other than POP3 or IMAP falls to the Exchange branches below.
@@ -451,7 +451,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                         server.CertificatePassphrase = Decrypt(binder.Passphrase);
                 }
 
-                server.Proxy = poxyConstructs;
+                server.Proxy = proxyConstruct;
                 server.CurrentFolder = binder.CurrentFolder;
                 server.Timeout = binder.Timeout;
 
@@ -480,7 +480,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
 
                     exchange_server.DomainName = binder.DomainName;
                     exchange_server.AuthenticationType = binder.WebDavAuthentication.ToString().ToLower();
-                    exchange_server.Proxy = poxyConstructs;
+                    exchange_server.Proxy = proxyConstruct;
                     exchange_server.CurrentFolder = binder.CurrentFolder;
                     exchange_server.Timeout = binder.Timeout;
 
@@ -510,7 +510,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
                     exchange_server.DomainName = binder.DomainName;
                     exchange_server.AuthenticationType = binder.AuthType;
                     exchange_server.IgnoreServerCertificate = binder.IgnoreCertificate;
-                    exchange_server.Proxy = poxyConstructs;
+                    exchange_server.Proxy = proxyConstruct;
                     exchange_server.CurrentFolder = binder.CurrentFolder;
                     exchange_server.Timeout = binder.Timeout;
 

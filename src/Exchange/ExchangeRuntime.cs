@@ -269,11 +269,11 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
         /// Fills one string cell per column name by reflection; null values become empty strings,
         /// and a null or empty list adds no rows.
         /// </summary>
-        private void AddDatasetRows<T>(DataSet resultDataset, List<string> names, List<T> appDatasetList)
+        private void AddDatasetRows<T>(DataSet resultDataset, List<string> names, List<T> datasetList)
         {
-            if (appDatasetList != null && appDatasetList.Count > 0)
+            if (datasetList != null && datasetList.Count > 0)
             {
-                foreach (var appDataset in appDatasetList)
+                foreach (var dataset in datasetList)
                 {
                     List<string> values = new List<string>();
                     foreach (var name in names)
@@ -284,7 +284,7 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                         var propInfo = typeof(T).GetProperty(name);
                         if (propInfo != null)
                         {
-                            var data = propInfo.GetValue(appDataset, null);
+                            var data = propInfo.GetValue(dataset, null);
                             if (data != null)
                             {
                                 value = data.ToString();
