@@ -39,7 +39,6 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Email
 
             MessageFilter msgFilter = GetMessageFilter(binder);
 
-            //attachment options 
             AttachmentOptionsConstruct attachOptions = new AttachmentOptionsConstruct();
             // The attachment settings are gathered once and passed unchanged to whichever server
             // is used.

@@ -120,14 +120,12 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
                 propertyData.Add(property);
             }
 
-            // update
             Progress = 30;
 
             // Stays empty when the object type is none of the three handled, so the variable and
             // log then get an empty address.
             String itemAddress = String.Empty;
 
-            // execute it
             ThreadExecution.Function function =
                 delegate
                 {
@@ -170,7 +168,6 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
 
             Log(R.ActivityResultsExchangeCreateObjectItemAddress, new object[] { itemAddress });
 
-            // complete
             Progress = 90;
         }
     }

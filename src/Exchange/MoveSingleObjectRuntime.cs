@@ -27,10 +27,8 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
 
             IExchange getExchange = exchangeConstruct.ExchangeServer;
 
-            // update
             this.Progress = 30;
 
-            // execute it
             ThreadExecution.Function function =
                 delegate
                 {
@@ -51,7 +49,6 @@ namespace AutoMate.Plugins.Email.Runtime.Activities.Exchange
             {
                 GetExchangeException(e, new Object[] { binder.ObjectID });
             }
-            // complete
             this.Progress = 90;
         }
     }
